@@ -514,8 +514,7 @@ namespace LanmeLio.SysInfo
             {
                 case 18: return "DDR";
                 case 19: return "DDR2";
-                case 20: return "DDR";
-                case 21: case 22: return "DDR2";
+                case 20: case 21: case 22: return "DDR2";
                 case 24: return "DDR3";
                 case 26: return "DDR4";
                 case 27: return "LPDDR";

@@ -99,5 +99,6 @@ namespace LanmeLio.Kit
         Warn,
         Bad,
         Info,
+        Accent,
     }
 }

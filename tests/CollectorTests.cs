@@ -1,0 +1,113 @@
+using System.Linq;
+using LanmeLio.SysInfo;
+using Xunit;
+
+[Collection("Stand-ins")]
+public class CollectorTests
+{
+    const string Cimv2 = "namespace root\\cimv2\n";
+    const string Desktop = Cimv2 +
+        "class Win32_ComputerSystem Manufacturer:string Model:string PCSystemType:uint16 TotalPhysicalMemory:uint64\n" +
+        "row Manufacturer=\"Dell Inc.\" Model=\"OptiPlex 7090\" PCSystemType=1 TotalPhysicalMemory=16849174528\n" +
+        "class Win32_SystemEnclosure ChassisTypes:uint16[]\nrow ChassisTypes=2,3\n";
+
+    static SystemSpecs Collect(string repo)
+    {
+        using (new StandInFile("LANMELIO_WMI_REPO", repo)) return Collector.Collect();
+    }
+
+    [Fact]
+    public void CollectFillsSpecsAndListsWhatTheRepositoryLacks()
+    {
+        var s = Collect(Desktop +
+            "class Win32_Processor Name:string Manufacturer:string NumberOfCores:uint32 NumberOfLogicalProcessors:uint32 MaxClockSpeed:uint32 L2CacheSize:uint32 L3CacheSize:uint32 Architecture:uint16 SocketDesignation:string VirtualizationFirmwareEnabled:boolean\n" +
+            "row Name=\"Intel(R) Core(TM) i7-10700 CPU @ 2.90GHz\" Manufacturer=\"GenuineIntel\" NumberOfCores=8 NumberOfLogicalProcessors=16 MaxClockSpeed=2904 L2CacheSize=2048 L3CacheSize=16384 Architecture=9 SocketDesignation=\"LGA1200\" VirtualizationFirmwareEnabled=FALSE\n" +
+            "class Win32_PhysicalMemory BankLabel:string DeviceLocator:string Capacity:uint64 SMBIOSMemoryType:uint32 MemoryType:uint16 Speed:uint32 ConfiguredClockSpeed:uint32 FormFactor:uint16 Manufacturer:string PartNumber:string\n" +
+            "row DeviceLocator=\"DIMM1\" Capacity=8589934592 SMBIOSMemoryType=26 Speed=3200 ConfiguredClockSpeed=2933 FormFactor=8 Manufacturer=\"80CE\"\n" +
+            "row DeviceLocator=\"DIMM2\" Capacity=8589934592 SMBIOSMemoryType=26 Speed=3200 ConfiguredClockSpeed=2933 FormFactor=8 Manufacturer=\"80CE\"\n" +
+            "namespace root\\Microsoft\\Windows\\Storage\n" +
+            "class MSFT_Partition DiskNumber:uint32 DriveLetter:char16\nrow DiskNumber=0 DriveLetter=C\n" +
+            "class MSFT_PhysicalDisk DeviceId:string FriendlyName:string Model:string MediaType:uint16 BusType:uint16 Size:uint64 HealthStatus:uint16 SpindleSpeed:uint32\n" +
+            "row DeviceId=\"0\" FriendlyName=\"WDC WD10EZEX\" MediaType=0 BusType=11 Size=1000204886016 HealthStatus=0 SpindleSpeed=7200\n");
+
+        Assert.Equal("Dell OptiPlex 7090", s.DisplayName);
+        Assert.Equal("Desktop", s.Chassis);
+        Assert.Equal("Intel Core i7-10700", s.Cpu.Name);
+        Assert.Equal(16, s.Cpu.Threads);
+        Assert.True(s.Cpu.VirtualizationOff);
+        Assert.Equal(17179869184L, s.Memory.InstalledBytes);
+        Assert.Equal("DDR4", s.Memory.Type);
+        Assert.Equal(2933, s.Memory.SpeedMts);
+        Assert.Equal("DIMM", s.Memory.Form);
+        var disk = s.SystemDisk;
+        Assert.Equal("HDD", disk.Media);
+        Assert.Equal("SATA", disk.Bus);
+        Assert.Contains("Windows runs from a hard disk", Notes.Build(s).Select(n => n.Title));
+        Assert.Contains("Graphics", s.Missing);
+        Assert.DoesNotContain("Processor", s.Missing);
+        Assert.DoesNotContain("Storage", s.Missing);
+    }
+
+    [Fact]
+    public void OlderSchemasFallBackToTheirColumns()
+    {
+        var s = Collect(Desktop +
+            "class Win32_Processor Name:string Manufacturer:string NumberOfCores:uint32 NumberOfLogicalProcessors:uint32 MaxClockSpeed:uint32 L2CacheSize:uint32 L3CacheSize:uint32 Architecture:uint16 SocketDesignation:string\n" +
+            "row Name=\"AMD Ryzen 5 3600 6-Core Processor\" Manufacturer=\"AuthenticAMD\" NumberOfCores=6 NumberOfLogicalProcessors=12 MaxClockSpeed=3600 Architecture=9\n" +
+            "class Win32_PhysicalMemory BankLabel:string DeviceLocator:string Capacity:uint64 MemoryType:uint16 Speed:uint32 FormFactor:uint16 Manufacturer:string PartNumber:string\n" +
+            "row DeviceLocator=\"DIMM1\" Capacity=4294967296 MemoryType=24 Speed=1600 FormFactor=8\n" +
+            "class Win32_PhysicalMemoryArray MaxCapacity:uint32 MemoryDevices:uint16 Use:uint16\n" +
+            "row MaxCapacity=16777216 MemoryDevices=4 Use=3\n");
+
+        Assert.Equal("AMD Ryzen 5 3600", s.Cpu.Name);
+        Assert.Equal("AMD", s.Cpu.Vendor);
+        Assert.Null(s.Cpu.Virtualization);
+        Assert.Equal("DDR3", s.Memory.Type);
+        Assert.Equal(1600, s.Memory.SpeedMts);
+        Assert.Equal(4, s.Memory.SlotsTotal);
+        Assert.Equal(17179869184L, s.Memory.MaxBytes);
+    }
+
+    [Theory]
+    [InlineData("row DeviceLocator=\"Ghost\" Capacity=0\n" +
+                "row BankLabel=\"BANK 0\" DeviceLocator=\"DIMM 0\" Capacity=8589934592\n" +
+                "row BankLabel=\"BANK 1\" DeviceLocator=\"DIMM 0\" Capacity=8589934592\n" +
+                "row DeviceLocator=\"Controller1-ChannelB-DIMM1\" Capacity=8589934592\n",
+                "BANK 0 · DIMM 0|BANK 1 · DIMM 0|ChannelB-DIMM1")]
+    [InlineData("row DeviceLocator=\"ChannelA-DIMM0\" Capacity=8589934592\n" +
+                "row DeviceLocator=\"ChannelA-DIMM0\" Capacity=8589934592\n" +
+                "row Capacity=8589934592\n",
+                "Slot 1 · Channel A|Slot 2 · Channel A|Slot 3")]
+    public void MemorySlotsGetDistinctLabels(string rows, string labels)
+    {
+        var s = Collect(Cimv2 + "class Win32_PhysicalMemory BankLabel:string DeviceLocator:string Capacity:uint64 MemoryType:uint16 Speed:uint32 FormFactor:uint16 Manufacturer:string PartNumber:string\n" + rows);
+        Assert.Equal(labels, string.Join("|", s.Memory.Modules.Select(m => m.Slot)));
+    }
+
+    [Fact]
+    public void DiscreteGpusComeFirstAndVirtualAdaptersAreDropped()
+    {
+        var s = Collect(Cimv2 + "class Win32_VideoController Name:string AdapterRAM:uint32 DriverVersion:string DriverDate:datetime\n" +
+            "row Name=\"Microsoft Remote Display Adapter\"\n" +
+            "row Name=\"Intel(R) UHD Graphics 630\" AdapterRAM=1073741824 DriverDate=\"20230515000000.000000-000\"\n" +
+            "row Name=\"NVIDIA GeForce RTX 3060\" AdapterRAM=4293918720\n");
+        Assert.Equal("NVIDIA GeForce RTX 3060|Intel UHD Graphics 630", string.Join("|", s.Gpus.Select(g => g.Name)));
+        Assert.Equal(4293918720L, s.Gpus[0].VramBytes);
+        Assert.True(s.Gpus[1].Integrated);
+        Assert.Equal(new System.DateTime(2023, 5, 15), s.Gpus[1].DriverDate);
+    }
+
+    [Theory]
+    [InlineData("Contoso", "10", 1, true, "Laptop")]
+    [InlineData("Contoso", "3", 2, true, "Laptop")]
+    [InlineData("QEMU", "10", 1, false, "Virtual machine")]
+    public void ChassisDecidesLaptop(string maker, string chassis, int pcType, bool laptop, string name)
+    {
+        var s = Collect(Cimv2 +
+            "class Win32_ComputerSystem Manufacturer:string Model:string PCSystemType:uint16\n" +
+            "row Manufacturer=\"" + maker + "\" Model=\"Book 14\" PCSystemType=" + pcType + "\n" +
+            "class Win32_SystemEnclosure ChassisTypes:uint16[]\nrow ChassisTypes=" + chassis + "\n");
+        Assert.Equal(laptop, s.IsLaptop);
+        Assert.Equal(name, s.Chassis);
+    }
+}

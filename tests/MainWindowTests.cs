@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using LanmeLio.Kit;
+using LanmeLio.SysInfo;
+using Xunit;
+
+public class MainWindowTests
+{
+    static List<CardBase> Cards(Control c)
+    {
+        var found = new List<CardBase>();
+        foreach (Control child in c.Controls)
+        {
+            if (child is CardBase card) found.Add(card);
+            else found.AddRange(Cards(child));
+        }
+        return found;
+    }
+
+    [Theory]
+    [InlineData(false, "Smart notes")]
+    [InlineData(true, "CPU threads")]
+    public void DemoViewShowsAndPaintsItsCards(bool monitor, string title)
+    {
+        Exception error = null;
+        var titles = new List<string>();
+        var ui = new Thread(() =>
+        {
+            ThreadExceptionEventHandler log = (s, e) => error = error ?? e.Exception;
+            Application.ThreadException += log;
+            try
+            {
+                using (var w = new MainWindow(true, monitor, null))
+                {
+                    w.Show();
+                    var until = DateTime.UtcNow.AddSeconds(30);
+                    while (!w.IsContentReady && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); }
+                    Application.DoEvents();
+                    foreach (var card in Cards(w).Where(c => c.Visible && c.Width > 0 && c.Height > 0))
+                    {
+                        using (var bmp = new Bitmap(card.Width, card.Height)) card.DrawToBitmap(bmp, new Rectangle(Point.Empty, card.Size));
+                        titles.Add(card.Title);
+                    }
+                    w.Close();
+                }
+            }
+            catch (Exception ex) { error = error ?? ex; }
+            finally { Application.ThreadException -= log; }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(60000), "the window hung");
+        Assert.Null(error);
+        Assert.Contains(title, titles);
+        Assert.True(titles.Count > 10);
+    }
+}

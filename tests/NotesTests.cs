@@ -1,0 +1,113 @@
+using System;
+using System.Linq;
+using LanmeLio.Kit;
+using LanmeLio.SysInfo;
+using Xunit;
+
+public class NotesTests
+{
+    const string Dell = "maker=Dell&model=Latitude%205420";
+
+    static Note Note(SystemSpecs s, string title)
+    {
+        return Notes.Build(s).SingleOrDefault(n => n.Title.StartsWith(title, StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void DemoNotesOpenTheirPagesOrSettings()
+    {
+        var notes = Notes.Build(DemoData.Specs());
+        Assert.Equal(new[] { Tone.Warn, Tone.Warn, Tone.Warn, Tone.Info, Tone.Info }, notes.Select(n => n.Tone));
+        Assert.Equal("https://lanmelio.com/battery?" + Dell + "&pn=DELL%201VX1H&wh=54", notes.Single(n => n.Title == "Battery holds 78% of its original capacity").Url);
+        Assert.Equal("https://lanmelio.com/ssd?" + Dell + "&interface=nvme&size=1000&current=512", notes.Single(n => n.Title == "Drive C: is almost full").Url);
+        Assert.Equal("https://lanmelio.com/ram?" + Dell + "&type=DDR4&form=sodimm&speed=3200&size=16&count=2", notes.Single(n => n.Title == "Memory can be upgraded").Url);
+        Assert.Equal("https://lanmelio.com/laptop?" + Dell, notes.Single(n => n.Title == "Parts for your Dell Latitude 5420").Url);
+        var update = notes.Single(n => n.Title == "Windows 11 23H2 no longer gets security updates");
+        Assert.Null(update.Url);
+        Assert.Equal("ms-settings:windowsupdate", update.Settings);
+        Assert.Equal("https://lanmelio.com/apps/system-info", SiteLinks.Go("/apps/system-info", null));
+    }
+
+    [Fact]
+    public void WindowsTenEndIsFlaggedExceptOnLtscAndServer()
+    {
+        var s = DemoData.Specs();
+        s.OsName = "Windows 10 Pro"; s.OsBuildNumber = 19045;
+        var n = Note(s, "Windows 10 no longer");
+        Assert.Equal(DateTime.Today >= new DateTime(2026, 10, 13) ? Tone.Bad : Tone.Warn, n.Tone);
+        Assert.Equal("https://lanmelio.com/guide?topic=windows-11-upgrade", n.Url);
+        s.OsEdition = "EnterpriseS";
+        Assert.Null(Note(s, "Windows 10"));
+        s.OsEdition = "Professional"; s.OsName = "Windows Server 2019 Standard";
+        Assert.Null(Note(s, "Windows"));
+    }
+
+    static Note MemoryNote(long gib, bool soldered = false, long maxGib = 64)
+    {
+        var s = DemoData.Specs();
+        s.Memory.InstalledBytes = gib << 30;
+        s.Memory.MaxBytes = maxGib << 30;
+        if (soldered) { s.Memory.Soldered = true; s.Memory.Form = "Soldered"; }
+        return Notes.Build(s).SingleOrDefault(n => n.Glyph == "\uE964");
+    }
+
+    [Fact]
+    public void RamBelowEightIsBadBelowSixteenWarns()
+    {
+        var four = MemoryNote(4);
+        Assert.Equal(Tone.Bad, four.Tone);
+        Assert.Equal("4 GB of RAM is not enough for Windows 11 today", four.Title);
+        Assert.Contains("2 of 2 slots in use", four.Detail);
+        Assert.EndsWith("&size=8&count=2", four.Url);
+        Assert.Equal(Tone.Warn, MemoryNote(8).Tone);
+        var soldered = MemoryNote(8, soldered: true);
+        Assert.Null(soldered.Url);
+        Assert.Contains("soldered", soldered.Detail);
+        Assert.Null(MemoryNote(16, maxGib: 16));
+        Assert.Null(MemoryNote(32));
+    }
+
+    [Fact]
+    public void HardDiskAndLowFreeSpaceNotes()
+    {
+        var s = DemoData.Specs();
+        s.Disks[0].Media = "HDD"; s.Disks[0].Bus = "SATA"; s.Disks[0].SizeBytes = 1000204886016L;
+        var hdd = Note(s, "Windows runs from a hard disk");
+        Assert.Equal(Tone.Warn, hdd.Tone);
+        Assert.Equal("https://lanmelio.com/ssd?" + Dell + "&interface=sata&form=2.5in&size=1000&current=1000", hdd.Url);
+        Assert.EndsWith("&interface=sata&size=2000&current=1000", Note(s, "Drive C:").Url);
+
+        s = DemoData.Specs();
+        var c = s.Volumes[0];
+        c.FreeBytes = 4000000000L;
+        Assert.Equal(Tone.Bad, Note(s, "Drive C:").Tone);
+        c.SizeBytes = 2000000000000L; c.FreeBytes = 14000000000L;
+        Assert.Equal(Tone.Warn, Note(s, "Drive C:").Tone);
+        c.SizeBytes = 200000000000L; c.FreeBytes = 25000000000L;
+        Assert.Null(Note(s, "Drive C:"));
+        c.FreeBytes = 5000000000L; s.Disks[0].Bus = "USB";
+        Assert.Null(Note(s, "Drive C:").Url);
+    }
+
+    [Fact]
+    public void DriveHealthAndBatteryWearNotes()
+    {
+        var s = DemoData.Specs();
+        s.Disks[1].Health = "Unhealthy";
+        Assert.Equal(Tone.Bad, Note(s, "Samsung Portable SSD T7 reports").Tone);
+        s.Disks[1].Health = "Warning";
+        Assert.Equal(Tone.Warn, Note(s, "Samsung Portable SSD T7 reports").Tone);
+        Assert.Null(Note(s, "SK hynix"));
+
+        Assert.Equal(0.22, s.Battery.Wear.Value, 6);
+        s.Battery.FullMwh = 32000;
+        var bad = Note(s, "Battery holds");
+        Assert.Equal(Tone.Bad, bad.Tone);
+        Assert.Equal("Battery holds 59% of its original capacity", bad.Title);
+        s.Battery.FullMwh = 44000;
+        Assert.Null(Note(s, "Battery holds"));
+        s.Battery.FullMwh = 32000; s.Battery.DesignMwh = 0;
+        Assert.Null(s.Battery.Wear);
+        Assert.Null(Note(s, "Battery holds"));
+    }
+}
