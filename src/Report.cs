@@ -24,7 +24,7 @@ namespace LanmeLio.SysInfo
             {
                 sb.AppendLine().AppendLine(sec.Title);
                 int w = sec.Rows.Max(r => r.Key.Length);
-                foreach (var r in sec.Rows) { sb.AppendLine("  " + (r.Key + ":").PadRight(w + 3) + r.Value); }
+                foreach (var r in sec.Rows) { sb.AppendLine("  " + r.Key.PadRight(w + 2) + r.Value); }
             }
             return sb.ToString();
         }

@@ -186,10 +186,10 @@ namespace LanmeLio.SysInfo
         public bool? OnAc { get; set; }
 
         // The fraction of design capacity lost: 42120 of 54000 mWh gives 0.22. Null unless
-        // both capacities are known.
+        // both capacities are known; a battery holding more than its design reads 0, not negative.
         public double? Wear
         {
-            get { return DesignMwh > 0 && FullMwh > 0 ? 1 - (double)FullMwh / DesignMwh : (double?)null; }
+            get { return DesignMwh > 0 && FullMwh > 0 ? Math.Max(0, 1 - (double)FullMwh / DesignMwh) : (double?)null; }
         }
     }
 }

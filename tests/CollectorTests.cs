@@ -7,7 +7,7 @@ public class CollectorTests
 {
     const string Cimv2 = "namespace root\\cimv2\n";
     const string Desktop = Cimv2 +
-        "class Win32_ComputerSystem Manufacturer:string Model:string PCSystemType:uint16 TotalPhysicalMemory:uint64\n" +
+        "class Win32_ComputerSystem Manufacturer:string Model:string SystemFamily:string PCSystemType:uint16 TotalPhysicalMemory:uint64\n" +
         "row Manufacturer=\"Dell Inc.\" Model=\"OptiPlex 7090\" PCSystemType=1 TotalPhysicalMemory=16849174528\n" +
         "class Win32_SystemEnclosure ChassisTypes:uint16[]\nrow ChassisTypes=2,3\n";
 
@@ -104,7 +104,7 @@ public class CollectorTests
     public void ChassisDecidesLaptop(string maker, string chassis, int pcType, bool laptop, string name)
     {
         var s = Collect(Cimv2 +
-            "class Win32_ComputerSystem Manufacturer:string Model:string PCSystemType:uint16\n" +
+            "class Win32_ComputerSystem Manufacturer:string Model:string SystemFamily:string PCSystemType:uint16 TotalPhysicalMemory:uint64\n" +
             "row Manufacturer=\"" + maker + "\" Model=\"Book 14\" PCSystemType=" + pcType + "\n" +
             "class Win32_SystemEnclosure ChassisTypes:uint16[]\nrow ChassisTypes=" + chassis + "\n");
         Assert.Equal(laptop, s.IsLaptop);

@@ -17,7 +17,7 @@ public class NotesTests
     public void DemoNotesOpenTheirPagesOrSettings()
     {
         var notes = Notes.Build(DemoData.Specs());
-        Assert.Equal(new[] { Tone.Warn, Tone.Warn, Tone.Warn, Tone.Info, Tone.Info }, notes.Select(n => n.Tone));
+        Assert.Equal("Warn Warn Warn Info Info", string.Join(" ", notes.Select(n => n.Tone)));
         Assert.Equal("https://lanmelio.com/battery?" + Dell + "&pn=DELL%201VX1H&wh=54", notes.Single(n => n.Title == "Battery holds 78% of its original capacity").Url);
         Assert.Equal("https://lanmelio.com/ssd?" + Dell + "&interface=nvme&size=1000&current=512", notes.Single(n => n.Title == "Drive C: is almost full").Url);
         Assert.Equal("https://lanmelio.com/ram?" + Dell + "&type=DDR4&form=sodimm&speed=3200&size=16&count=2", notes.Single(n => n.Title == "Memory can be upgraded").Url);
@@ -54,12 +54,13 @@ public class NotesTests
     [Fact]
     public void RamBelowEightIsBadBelowSixteenWarns()
     {
-        var four = MemoryNote(4);
-        Assert.Equal(Tone.Bad, four.Tone);
-        Assert.Equal("4 GB of RAM is not enough for Windows 11 today", four.Title);
-        Assert.Contains("2 of 2 slots in use", four.Detail);
-        Assert.EndsWith("&size=8&count=2", four.Url);
+        var seven = MemoryNote(7);
+        Assert.Equal(Tone.Bad, seven.Tone);
+        Assert.Equal("7 GB of RAM is not enough for Windows 11 today", seven.Title);
+        Assert.Contains("2 of 2 slots in use", seven.Detail);
+        Assert.EndsWith("&size=8&count=2", seven.Url);
         Assert.Equal(Tone.Warn, MemoryNote(8).Tone);
+        Assert.Equal(Tone.Warn, MemoryNote(15).Tone);
         var soldered = MemoryNote(8, soldered: true);
         Assert.Null(soldered.Url);
         Assert.Contains("soldered", soldered.Detail);
@@ -81,7 +82,7 @@ public class NotesTests
         var c = s.Volumes[0];
         c.FreeBytes = 4000000000L;
         Assert.Equal(Tone.Bad, Note(s, "Drive C:").Tone);
-        c.SizeBytes = 2000000000000L; c.FreeBytes = 14000000000L;
+        c.SizeBytes = 100000000000L; c.FreeBytes = 14500000000L;
         Assert.Equal(Tone.Warn, Note(s, "Drive C:").Tone);
         c.SizeBytes = 200000000000L; c.FreeBytes = 25000000000L;
         Assert.Null(Note(s, "Drive C:"));

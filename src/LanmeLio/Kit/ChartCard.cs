@@ -107,10 +107,10 @@ namespace LanmeLio.Kit
             }
 
             // The range: fixed ends where given, else the data (and reference lines) rounded out to a step.
-            IEnumerable<double> all = series.SelectMany(x => x.Values).Where(v => !Double.IsNaN(v) && !Double.IsInfinity(v))
-                .Concat(lines.Select(l => l.Value));
-            double lo = YMin ?? (all.Any() ? all.Min() : 0);
-            double hi = YMax ?? (all.Any() ? all.Max() : lo + 1);
+            double[] all = series.SelectMany(x => x.Values).Where(v => !Double.IsNaN(v) && !Double.IsInfinity(v))
+                .Concat(lines.Select(l => l.Value)).ToArray();
+            double lo = YMin ?? (all.Length > 0 ? all.Min() : 0);
+            double hi = YMax ?? (all.Length > 0 ? all.Max() : lo + 1);
             if (hi <= lo) hi = lo + 1;
             double step = NiceStep((hi - lo) / 5);
             if (!YMin.HasValue) lo = Math.Floor(lo / step) * step;

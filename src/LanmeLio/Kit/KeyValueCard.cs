@@ -44,7 +44,7 @@ namespace LanmeLio.Kit
             return Math.Min(w, inner * 2 / 5);
         }
 
-        private int Gap { get { return T.S(16); } }
+        private int Gap { get { return T.S(20); } }
 
         private int RowHeight(Row r, int valueW)
         {

@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 
 namespace LanmeLio.Kit
@@ -20,7 +21,7 @@ namespace LanmeLio.Kit
             AddButton(allApps);
         }
 
-        private int TextHeight(int width) { return Ui.WrappedHeight(Blurb, T.Body, System.Math.Max(10, width - Pad * 2)); }
+        private int TextHeight(int width) { return Ui.WrappedHeight(Blurb, T.Body, Math.Max(10, width - Pad * 2)); }
 
         public override int MeasureHeight(int width)
         {
