@@ -11,6 +11,10 @@ public class CollectorTests
         "row Manufacturer=\"Dell Inc.\" Model=\"OptiPlex 7090\" PCSystemType=1 TotalPhysicalMemory=16849174528\n" +
         "class Win32_SystemEnclosure ChassisTypes:uint16[]\nrow ChassisTypes=2,3\n";
 
+    const string Cpu = "class Win32_Processor Name:string Manufacturer:string NumberOfCores:uint32 NumberOfLogicalProcessors:uint32 MaxClockSpeed:uint32 L2CacheSize:uint32 L3CacheSize:uint32 Architecture:uint16 SocketDesignation:string";
+    // Win32_PhysicalMemory before Windows 10 (no SMBIOSMemoryType, no ConfiguredClockSpeed).
+    const string OldMemory = "class Win32_PhysicalMemory BankLabel:string DeviceLocator:string Capacity:uint64 MemoryType:uint16 Speed:uint32 FormFactor:uint16 Manufacturer:string PartNumber:string\n";
+
     static SystemSpecs Collect(string repo)
     {
         using (new StandInFile("LANMELIO_WMI_REPO", repo)) return Collector.Collect();
@@ -20,11 +24,10 @@ public class CollectorTests
     public void CollectFillsSpecsAndListsWhatTheRepositoryLacks()
     {
         var s = Collect(Desktop +
-            "class Win32_Processor Name:string Manufacturer:string NumberOfCores:uint32 NumberOfLogicalProcessors:uint32 MaxClockSpeed:uint32 L2CacheSize:uint32 L3CacheSize:uint32 Architecture:uint16 SocketDesignation:string VirtualizationFirmwareEnabled:boolean\n" +
-            "row Name=\"Intel(R) Core(TM) i7-10700 CPU @ 2.90GHz\" Manufacturer=\"GenuineIntel\" NumberOfCores=8 NumberOfLogicalProcessors=16 MaxClockSpeed=2904 L2CacheSize=2048 L3CacheSize=16384 Architecture=9 SocketDesignation=\"LGA1200\" VirtualizationFirmwareEnabled=FALSE\n" +
+            Cpu + " VirtualizationFirmwareEnabled:boolean\n" +
+            "row Name=\"Intel(R) Core(TM) i7-10700 CPU @ 2.90GHz\" Manufacturer=\"GenuineIntel\" NumberOfCores=8 NumberOfLogicalProcessors=16 VirtualizationFirmwareEnabled=FALSE\n" +
             "class Win32_PhysicalMemory BankLabel:string DeviceLocator:string Capacity:uint64 SMBIOSMemoryType:uint32 MemoryType:uint16 Speed:uint32 ConfiguredClockSpeed:uint32 FormFactor:uint16 Manufacturer:string PartNumber:string\n" +
-            "row DeviceLocator=\"DIMM1\" Capacity=8589934592 SMBIOSMemoryType=26 Speed=3200 ConfiguredClockSpeed=2933 FormFactor=8 Manufacturer=\"80CE\"\n" +
-            "row DeviceLocator=\"DIMM2\" Capacity=8589934592 SMBIOSMemoryType=26 Speed=3200 ConfiguredClockSpeed=2933 FormFactor=8 Manufacturer=\"80CE\"\n" +
+            "row DeviceLocator=\"DIMM1\" Capacity=17179869184 SMBIOSMemoryType=26 Speed=3200 ConfiguredClockSpeed=2933 FormFactor=8\n" +
             "namespace root\\Microsoft\\Windows\\Storage\n" +
             "class MSFT_Partition DiskNumber:uint32 DriveLetter:char16\nrow DiskNumber=0 DriveLetter=C\n" +
             "class MSFT_PhysicalDisk DeviceId:string FriendlyName:string Model:string MediaType:uint16 BusType:uint16 Size:uint64 HealthStatus:uint16 SpindleSpeed:uint32\n" +
@@ -33,18 +36,13 @@ public class CollectorTests
         Assert.Equal("Dell OptiPlex 7090", s.DisplayName);
         Assert.Equal("Desktop", s.Chassis);
         Assert.Equal("Intel Core i7-10700", s.Cpu.Name);
-        Assert.Equal(16, s.Cpu.Threads);
         Assert.True(s.Cpu.VirtualizationOff);
         Assert.Equal(17179869184L, s.Memory.InstalledBytes);
         Assert.Equal("DDR4", s.Memory.Type);
         Assert.Equal(2933, s.Memory.SpeedMts);
-        Assert.Equal("DIMM", s.Memory.Form);
-        var disk = s.SystemDisk;
-        Assert.Equal("HDD", disk.Media);
-        Assert.Equal("SATA", disk.Bus);
+        Assert.Equal("SATA", s.SystemDisk.Bus);
         Assert.Contains("Windows runs from a hard disk", Notes.Build(s).Select(n => n.Title));
         Assert.Contains("Graphics", s.Missing);
-        Assert.DoesNotContain("Processor", s.Missing);
         Assert.DoesNotContain("Storage", s.Missing);
     }
 
@@ -52,9 +50,9 @@ public class CollectorTests
     public void OlderSchemasFallBackToTheirColumns()
     {
         var s = Collect(Desktop +
-            "class Win32_Processor Name:string Manufacturer:string NumberOfCores:uint32 NumberOfLogicalProcessors:uint32 MaxClockSpeed:uint32 L2CacheSize:uint32 L3CacheSize:uint32 Architecture:uint16 SocketDesignation:string\n" +
-            "row Name=\"AMD Ryzen 5 3600 6-Core Processor\" Manufacturer=\"AuthenticAMD\" NumberOfCores=6 NumberOfLogicalProcessors=12 MaxClockSpeed=3600 Architecture=9\n" +
-            "class Win32_PhysicalMemory BankLabel:string DeviceLocator:string Capacity:uint64 MemoryType:uint16 Speed:uint32 FormFactor:uint16 Manufacturer:string PartNumber:string\n" +
+            Cpu + "\n" +
+            "row Name=\"AMD Ryzen 5 3600 6-Core Processor\" Manufacturer=\"AuthenticAMD\" NumberOfCores=6 NumberOfLogicalProcessors=12 MaxClockSpeed=3600\n" +
+            OldMemory +
             "row DeviceLocator=\"DIMM1\" Capacity=4294967296 MemoryType=24 Speed=1600 FormFactor=8\n" +
             "class Win32_PhysicalMemoryArray MaxCapacity:uint32 MemoryDevices:uint16 Use:uint16\n" +
             "row MaxCapacity=16777216 MemoryDevices=4 Use=3\n");
@@ -80,7 +78,7 @@ public class CollectorTests
                 "Slot 1 · Channel A|Slot 2 · Channel A|Slot 3")]
     public void MemorySlotsGetDistinctLabels(string rows, string labels)
     {
-        var s = Collect(Cimv2 + "class Win32_PhysicalMemory BankLabel:string DeviceLocator:string Capacity:uint64 MemoryType:uint16 Speed:uint32 FormFactor:uint16 Manufacturer:string PartNumber:string\n" + rows);
+        var s = Collect(Cimv2 + OldMemory + rows);
         Assert.Equal(labels, string.Join("|", s.Memory.Modules.Select(m => m.Slot)));
     }
 

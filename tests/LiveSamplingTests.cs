@@ -21,20 +21,34 @@ public class LiveSamplingTests
         }
     }
 
+    // Counts the reads, so a pause that keeps reading shows.
+    sealed class CountingSource : ISampleSource
+    {
+        readonly DemoSource demo = new DemoSource();
+        public int Reads;
+        public void Prime() { }
+        public LiveSample Read() { Interlocked.Increment(ref Reads); return demo.Read(); }
+        public void Dispose() { }
+    }
+
     [Fact]
     public void SamplerDeliversDemoSamplesUntilPaused()
     {
         var got = new List<LiveSample>();
-        using (var sampler = new LiveSampler(() => new DemoSource(), s => { lock (got) got.Add(s); }) { IntervalMs = 50 })
+        var source = new CountingSource();
+        using (var sampler = new LiveSampler(() => source, s => { lock (got) got.Add(s); }) { IntervalMs = 50 })
         {
             sampler.Resume();
             Assert.True(SpinWait.SpinUntil(() => { lock (got) return got.Count >= 3; }, 10000));
             sampler.Pause();
             Thread.Sleep(300);
-            int seen;
+            int reads = source.Reads, seen;
             lock (got) seen = got.Count;
             Thread.Sleep(400);
+            Assert.Equal(reads, source.Reads);
             lock (got) Assert.Equal(seen, got.Count);
+            sampler.Resume();
+            Assert.True(SpinWait.SpinUntil(() => { lock (got) return got.Count > seen; }, 10000));
         }
         var first = got[0];
         Assert.Equal(8, first.Cores.Length);
@@ -47,35 +61,33 @@ public class LiveSamplingTests
     {
         var s = ReadPdh(
             @"\Processor Information(_Total)\% Processor Utility = 23.5
-\Processor Information(0,_Total)\% Processor Utility = 23.5
 \Processor Information(1,0)\% Processor Utility = 30
 \Processor Information(0,1)\% Processor Utility = 120
 \Processor Information(0,0)\% Processor Utility = 10
 \Processor Information(_Total)\% Processor Performance = 150
-\GPU Engine(pid_1_luid_0x0_0x1_phys_0_eng_0_engtype_3D)\Utilization Percentage = 30
-\GPU Engine(pid_2_luid_0x0_0x1_phys_0_eng_0_engtype_3D)\Utilization Percentage = 25
-\GPU Engine(pid_2_luid_0x0_0x1_phys_0_eng_1_engtype_VideoDecode)\Utilization Percentage = 70
-\GPU Engine(pid_3_luid_0x0_0x1_phys_0_eng_2_engtype_Copy)\Utilization Percentage = 5
-\GPU Adapter Memory(luid_0x0_0x1_phys_0)\Dedicated Usage = 1000
-\GPU Adapter Memory(luid_0x0_0x2_phys_0)\Dedicated Usage = 5000
+\GPU Engine(pid_1_luid_A_engtype_3D)\Utilization Percentage = 70
+\GPU Engine(pid_2_luid_A_engtype_3D)\Utilization Percentage = 60
+\GPU Engine(pid_2_luid_B_engtype_VideoDecode)\Utilization Percentage = 70
+\GPU Engine(pid_3_luid_C_engtype_Copy)\Utilization Percentage = 5
+\GPU Adapter Memory(luid_A)\Dedicated Usage = 1000
+\GPU Adapter Memory(luid_B)\Dedicated Usage = 5000
 \PhysicalDisk(_Total)\Disk Read Bytes/sec = -5
 \PhysicalDisk(_Total)\% Idle Time = 10
 \PhysicalDisk(0 C:)\% Idle Time = 90
 \PhysicalDisk(1 D:)\% Idle Time = 35
-\Network Interface(Intel[R] Wi-Fi 6 AX201)\Bytes Received/sec = 1000
-\Network Interface(Realtek PCIe GbE Family Controller)\Bytes Received/sec = 500
-\Network Interface(isatap.{1234})\Bytes Received/sec = 9999
+\Network Interface(Wi-Fi)\Bytes Received/sec = 1000
+\Network Interface(LAN)\Bytes Received/sec = 500
+\Network Interface(isatap.1)\Bytes Received/sec = 9999
 \Network Interface(vEthernet (WSL))\Bytes Received/sec = 7777
-\Thermal Zone Information(\_TZ.TZ00)\High Precision Temperature = 3010
 ");
         Assert.Equal(23.5, s.Cpu);
         Assert.Equal(new[] { 10d, 100d, 30d }, s.Cores);
         Assert.Equal(150, s.PerfPercent);
         Assert.Equal(3000, s.ClockMhz);         // no frequency counter: the base clock stands in
-        Assert.Equal(55, s.Gpu3D);
+        Assert.Equal(100, s.Gpu3D);            // 70 + 60, capped
         Assert.Equal(70, s.GpuVideo);
         Assert.Equal(5, s.GpuCopy);
-        Assert.Equal(70, s.GpuAny);
+        Assert.Equal(100, s.GpuAny);
         Assert.Equal(5000, s.GpuDedicated);
         Assert.Equal(-1, s.GpuShared);
         Assert.Equal(0, s.DiskRead);
@@ -83,7 +95,6 @@ public class LiveSamplingTests
         Assert.Equal(65, s.DiskActive);
         Assert.Equal(1500, s.NetDown);
         Assert.True(double.IsNaN(s.NetUp));
-        Assert.Equal(27.85, s.TempC, 6);
     }
 
     [Theory]

@@ -6,7 +6,7 @@ using Xunit;
 
 public class NotesTests
 {
-    const string Dell = "maker=Dell&model=Latitude%205420";
+    const string Site = "https://lanmelio.com/", Dell = "maker=Dell&model=Latitude%205420";
 
     static Note Note(SystemSpecs s, string title)
     {
@@ -16,16 +16,16 @@ public class NotesTests
     [Fact]
     public void DemoNotesOpenTheirPagesOrSettings()
     {
-        var notes = Notes.Build(DemoData.Specs());
-        Assert.Equal("Warn Warn Warn Info Info", string.Join(" ", notes.Select(n => n.Tone)));
-        Assert.Equal("https://lanmelio.com/battery?" + Dell + "&pn=DELL%201VX1H&wh=54", notes.Single(n => n.Title == "Battery holds 78% of its original capacity").Url);
-        Assert.Equal("https://lanmelio.com/ssd?" + Dell + "&interface=nvme&size=1000&current=512", notes.Single(n => n.Title == "Drive C: is almost full").Url);
-        Assert.Equal("https://lanmelio.com/ram?" + Dell + "&type=DDR4&form=sodimm&speed=3200&size=16&count=2", notes.Single(n => n.Title == "Memory can be upgraded").Url);
-        Assert.Equal("https://lanmelio.com/laptop?" + Dell, notes.Single(n => n.Title == "Parts for your Dell Latitude 5420").Url);
-        var update = notes.Single(n => n.Title == "Windows 11 23H2 no longer gets security updates");
+        var s = DemoData.Specs();
+        Assert.Equal("Warn Warn Warn Info Info", string.Join(" ", Notes.Build(s).Select(n => n.Tone)));
+        Assert.Equal(Site + "battery?" + Dell + "&pn=DELL%201VX1H&wh=54", Note(s, "Battery holds 78% of").Url);
+        Assert.Equal(Site + "ssd?" + Dell + "&interface=nvme&size=1000&current=512", Note(s, "Drive C: is almost full").Url);
+        Assert.Equal(Site + "ram?" + Dell + "&type=DDR4&form=sodimm&speed=3200&size=16&count=2", Note(s, "Memory can be upgraded").Url);
+        Assert.Equal(Site + "laptop?" + Dell, Note(s, "Parts for your Dell Latitude 5420").Url);
+        var update = Note(s, "Windows 11 23H2 no longer gets security updates");
         Assert.Null(update.Url);
         Assert.Equal("ms-settings:windowsupdate", update.Settings);
-        Assert.Equal("https://lanmelio.com/apps/system-info", SiteLinks.Go("/apps/system-info", null));
+        Assert.Equal(Site + "apps/system-info", SiteLinks.Go("/apps/system-info", null));
     }
 
     [Fact]
@@ -35,7 +35,7 @@ public class NotesTests
         s.OsName = "Windows 10 Pro"; s.OsBuildNumber = 19045;
         var n = Note(s, "Windows 10 no longer");
         Assert.Equal(DateTime.Today >= new DateTime(2026, 10, 13) ? Tone.Bad : Tone.Warn, n.Tone);
-        Assert.Equal("https://lanmelio.com/guide?topic=windows-11-upgrade", n.Url);
+        Assert.Equal(Site + "guide?topic=windows-11-upgrade", n.Url);
         s.OsEdition = "EnterpriseS";
         Assert.Null(Note(s, "Windows 10"));
         s.OsEdition = "Professional"; s.OsName = "Windows Server 2019 Standard";
@@ -75,7 +75,7 @@ public class NotesTests
         s.Disks[0].Media = "HDD"; s.Disks[0].Bus = "SATA"; s.Disks[0].SizeBytes = 1000204886016L;
         var hdd = Note(s, "Windows runs from a hard disk");
         Assert.Equal(Tone.Warn, hdd.Tone);
-        Assert.Equal("https://lanmelio.com/ssd?" + Dell + "&interface=sata&form=2.5in&size=1000&current=1000", hdd.Url);
+        Assert.Equal(Site + "ssd?" + Dell + "&interface=sata&form=2.5in&size=1000&current=1000", hdd.Url);
         Assert.EndsWith("&interface=sata&size=2000&current=1000", Note(s, "Drive C:").Url);
 
         s = DemoData.Specs();
@@ -101,10 +101,11 @@ public class NotesTests
         Assert.Null(Note(s, "SK hynix"));
 
         Assert.Equal(0.22, s.Battery.Wear.Value, 6);
-        s.Battery.FullMwh = 32000;
+        s.Battery.FullMwh = 32000; s.Battery.PartName = null;
         var bad = Note(s, "Battery holds");
         Assert.Equal(Tone.Bad, bad.Tone);
         Assert.Equal("Battery holds 59% of its original capacity", bad.Title);
+        Assert.Equal(Site + "battery?" + Dell + "&wh=54", bad.Url);   // no part name, no pn
         s.Battery.FullMwh = 44000;
         Assert.Null(Note(s, "Battery holds"));
         s.Battery.FullMwh = 32000; s.Battery.DesignMwh = 0;

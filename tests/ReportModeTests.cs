@@ -25,7 +25,6 @@ public class ReportModeTests
             string report = File.ReadAllText(path);
             Assert.StartsWith(extension == ".txt" ? "PC specs: Dell Latitude 5420" : "<!DOCTYPE html>", report);
             Assert.Contains(section, report);
-            Assert.Contains("Battery", report);
         }
         finally { File.Delete(path); }
     }

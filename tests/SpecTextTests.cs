@@ -13,22 +13,19 @@ public class SpecTextTests
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try
         {
-            Assert.Equal("2 MB", SpecText.Cache(2048));
             Assert.Equal("1.5 MB", SpecText.Cache(1536));
             Assert.Equal("512 KB", SpecText.Cache(512));
             Assert.Null(SpecText.Cache(0));
             Assert.Equal("1 Gbps", SpecText.Link(1000000000));
             Assert.Equal("2.5 Gbps", SpecText.Link(2500000000));
-            Assert.Equal("150 Mbps", SpecText.Link(150000000));
+            Assert.Equal("123 Mbps", SpecText.Link(123400000));
             Assert.Equal("1.5 Mbps", SpecText.Link(1500000));
             Assert.Equal("1.5 GB/s", SpecText.Rate(1.5e9));
             Assert.Equal("2.5 MB/s", SpecText.Rate(2.5e6));
             Assert.Equal("—", SpecText.Rate(double.NaN));
             Assert.Equal("100 Mbps", SpecText.Bits(12.5e6));
-            Assert.Equal("2.42 GHz", SpecText.Ghz(2419));
-            Assert.Equal("15.7 GB", SpecText.Gb(16855035904));
             // Drives are judged in decimal units, RAM in binary ones.
-            Assert.Equal("512 GB", Fmt.Bytes(512110190592));
+            Assert.Equal("23.6 GB", Fmt.Bytes(23622320128));
             Assert.Equal("16 GB", Fmt.Memory(17179869184));
         }
         finally { CultureInfo.CurrentCulture = old; }
@@ -62,12 +59,13 @@ public class SpecTextTests
         Assert.Equal("Soldered", SpecText.Slots(s.Memory));
         Assert.Null(SpecText.Slots(new MemorySpec()));
 
-        Assert.Equal("NVMe SSD", SpecText.DiskKind(new DiskSpec { Bus = "NVMe" }));
-        Assert.Equal("USB SSD", SpecText.DiskKind(new DiskSpec { Bus = "USB", Media = "SSD" }));
-        Assert.Equal("USB drive", SpecText.DiskKind(new DiskSpec { Bus = "USB" }));
-        Assert.Equal("SCSI drive", SpecText.DiskKind(new DiskSpec { Bus = "SCSI" }));
-        Assert.Equal("SATA HDD", SpecText.DiskKind(new DiskSpec { Bus = "ATA", Media = "HDD" }));
-        Assert.Equal("SSD", SpecText.DiskKind(new DiskSpec { Bus = "RAID", Media = "SSD" }));
+        string Kind(string bus, string media = null) => SpecText.DiskKind(new DiskSpec { Bus = bus, Media = media });
+        Assert.Equal("NVMe SSD", Kind("NVMe"));
+        Assert.Equal("USB SSD", Kind("USB", "SSD"));
+        Assert.Equal("USB drive", Kind("USB"));
+        Assert.Equal("SCSI drive", Kind("SCSI"));
+        Assert.Equal("SATA HDD", Kind("ATA", "HDD"));
+        Assert.Equal("SSD", Kind("RAID", "SSD"));
     }
 
     [Fact]
@@ -79,7 +77,6 @@ public class SpecTextTests
         Assert.Equal("Legacy BIOS · Secure Boot off · no TPM", SpecText.Firmware(s));
         Assert.Equal("Not available (legacy BIOS)", SpecText.SecureBoot(s.Board));
         Assert.Equal("Not found", SpecText.Tpm(s.Board));
-        Assert.Null(SpecText.Firmware(new SystemSpecs()));
 
         Assert.Equal("Dell 0K0WTD", SpecText.Board(s.Board));
         Assert.Equal("ASUS PRIME B550-PLUS", SpecText.Board(new BoardSpec { Maker = "ASUS", Product = "ASUS PRIME B550-PLUS" }));

@@ -74,8 +74,10 @@ namespace LanmeLio.Kit
 
         private void Read()
         {
-            var cs = Wmi.Query(Cimv2, "SELECT Manufacturer, Model, SystemFamily, PCSystemType, TotalPhysicalMemory " +
-                                      "FROM Win32_ComputerSystem", Timeout).FirstOrDefault();
+            const string csQuery = "SELECT Manufacturer, Model, {0}PCSystemType, TotalPhysicalMemory FROM Win32_ComputerSystem";
+            var cs = Wmi.Query(Cimv2, string.Format(csQuery, "SystemFamily, "), Timeout).FirstOrDefault();
+            // Windows before 10 lacks SystemFamily and refuses the whole query.
+            if (Wmi.LastError != null) cs = Wmi.Query(Cimv2, string.Format(csQuery, ""), Timeout).FirstOrDefault();
             Manufacturer = Useful(Wmi.Str(cs, "Manufacturer"));
             ProductCode = Useful(Wmi.Str(cs, "Model"));
             Family = Useful(Wmi.Str(cs, "SystemFamily"));
