@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using LanmeLio.Kit;
@@ -28,6 +29,7 @@ public class MainWindowTests
     {
         Exception error = null;
         var titles = new List<string>();
+        bool reread = false;
         var ui = new Thread(() =>
         {
             ThreadExceptionEventHandler log = (s, e) => error = error ?? e.Exception;
@@ -45,6 +47,13 @@ public class MainWindowTests
                         using (var bmp = new Bitmap(card.Width, card.Height)) card.DrawToBitmap(bmp, new Rectangle(Point.Empty, card.Size));
                         titles.Add(card.Title);
                     }
+                    // F5 re-reads everything: the busy card shows at once, then the view returns.
+                    var key = typeof(MainWindow).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance);
+                    Assert.True((bool)key.Invoke(w, new object[] { new Message(), Keys.F5 }));
+                    Assert.Contains(Cards(w), c => c is MessageCard);
+                    until = DateTime.UtcNow.AddSeconds(30);
+                    while (!Cards(w).Any(c => c.Title == title) && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); }
+                    reread = Cards(w).Any(c => c.Title == title);
                     w.Close();
                 }
             }
@@ -57,5 +66,6 @@ public class MainWindowTests
         Assert.Null(error);
         Assert.Contains(title, titles);
         Assert.True(titles.Count > 10);
+        Assert.True(reread, "F5 did not bring the view back");
     }
 }
