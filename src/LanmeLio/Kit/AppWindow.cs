@@ -52,6 +52,9 @@ namespace LanmeLio.Kit
 
         protected AppHeader Header { get { return header; } }
 
+        /// <summary>The app's page on lanmelio.com, as given to AddStandardButtons.</summary>
+        internal string SitePath { get; private set; }
+
         /// <summary>Set once the window shows real content rather than a loading state.</summary>
         internal bool IsContentReady { get; private set; }
 
@@ -78,6 +81,7 @@ namespace LanmeLio.Kit
         /// <summary>The app's page on lanmelio.com and the privacy statement.</summary>
         protected void AddStandardButtons(string sitePath)
         {
+            SitePath = sitePath;
             AddHeaderButton("Website", Glyphs.Globe, ButtonKind.Link, "This app's page on lanmelio.com", delegate
             {
                 Links.Open(this, SiteLinks.Go(sitePath, null));

@@ -61,8 +61,7 @@ namespace LanmeLio.Kit
         protected override void PaintContent(Graphics g)
         {
             int top = Pad + T.S(4);
-            string glyph = tone == Tone.Good ? Glyphs.CheckMark : tone == Tone.Warn || tone == Tone.Bad ? Glyphs.Warning : Glyphs.Info;
-            Ui.Mark(g, T, glyph, Palette.Of(tone), new RectangleF(Pad + T.S(4), top, MarkSize, MarkSize));
+            Ui.Mark(g, T, Ui.ToneGlyph(tone), Palette.Of(tone), new RectangleF(Pad + T.S(4), top, MarkSize, MarkSize));
             int w = TextWidth(Width);
             Ui.TextFit(g, heading, T.Title, Palette.Text, TextLeft, top, w);
             Ui.Wrapped(g, detail, T.Body, Palette.Muted, new Rectangle(TextLeft, top + HeadingHeight, w, Ui.WrappedHeight(detail, T.Body, w)));

@@ -60,8 +60,7 @@ namespace LanmeLio.Kit
         protected override void PaintContent(Graphics g)
         {
             Color c = Palette.Of(tone);
-            string glyph = tone == Tone.Good ? Glyphs.CheckMark : tone == Tone.Warn || tone == Tone.Bad ? Glyphs.Warning : Glyphs.Info;
-            Ui.Mark(g, T, glyph, c, new RectangleF(Pad + T.S(2), (Height - MarkSize) / 2, MarkSize, MarkSize));
+            Ui.Mark(g, T, Ui.ToneGlyph(tone), c, new RectangleF(Pad + T.S(2), (Height - MarkSize) / 2, MarkSize, MarkSize));
             int tw = TextWidth(Width);
             int th = Ui.WrappedHeight(message, T.Body, tw);
             Ui.Wrapped(g, message, T.Body, Palette.Text, new Rectangle(Pad + T.S(2) + MarkSize + T.S(12), (Height - th) / 2, tw, th));

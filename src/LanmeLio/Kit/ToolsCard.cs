@@ -14,7 +14,7 @@ namespace LanmeLio.Kit
         {
             Title = "More from LanmeLio";
             appPage = new FlatButton(t, "System Info on lanmelio.com", ButtonKind.Link, Glyphs.Globe);
-            appPage.Click += delegate { Links.Open(owner, SiteLinks.Go("/apps/system-info", null)); };
+            appPage.Click += delegate { Links.Open(owner, SiteLinks.Go(owner.SitePath, null)); };
             allApps = new FlatButton(t, "All LanmeLio apps", ButtonKind.Link, Glyphs.Open);
             allApps.Click += delegate { Links.Open(owner, SiteLinks.Go("/apps", null)); };
             AddButton(appPage);
