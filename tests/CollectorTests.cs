@@ -95,6 +95,46 @@ public class CollectorTests
         Assert.Equal(new System.DateTime(2023, 5, 15), s.Gpus[1].DriverDate);
     }
 
+    [Fact]
+    public void WindowsReadingsJoinTheWmiDevices()
+    {
+        const string panel = @"DISPLAY\BOE0B7A\4&1f&0&UID8_0", hdmi = @"DISPLAY\GSM5B7F\5&2a&0&UID43_0";
+        using (new StandInFile("LANMELIO_WINDOWS",
+            "Display 1 size = 1920x1080\nDisplay 1 position = 1920,0\nDisplay 1 refresh = 60\nDisplay 1 scale = 100\n" +
+            "Display 1 path = \\\\?\\DISPLAY#GSM5B7F#5&2a&0&UID43#{e6f07b5f-ee97-4a90-b076-33f57bf4eaa7}\n" +
+            "Display 2 size = 2880x1800\nDisplay 2 position = 0,0\nDisplay 2 refresh = 60\nDisplay 2 scale = 200\n" +
+            "Display 2 modes = 2880x1800@60 1800x2880@120 1920x1200@144\n" +
+            "Display 2 path = \\\\?\\DISPLAY#BOE0B7A#4&1f&0&UID8#{e6f07b5f-ee97-4a90-b076-33f57bf4eaa7}\n" +
+            "GPU 1 LUID = 0x1\nGPU 1 type = 1\nGPU 1 name = Graphics adapter\nGPU 1 temperature = 61\n" +
+            "GPU 2 LUID = 0x2\nGPU 2 type = 5\nGPU 2 name = Microsoft Basic Render Driver\nGPU 2 temperature = 90\n" +
+            "Drive 0 model = SSD\nDrive 0 temperature = 38\nDrive 0 warning = 80\nDrive 1 model = HDD\n"))
+        {
+            var s = Collect(Cimv2 + "class Win32_VideoController Name:string AdapterRAM:uint32 DriverVersion:string DriverDate:datetime\n" +
+                "row Name=\"Intel(R) UHD Graphics\"\nrow Name=\"NVIDIA GeForce RTX 3060\"\n" +
+                "namespace root\\wmi\nclass WmiMonitorID InstanceName:string UserFriendlyName:uint16[] ManufacturerName:uint16[]\n" +
+                "row InstanceName=\"" + panel + "\" UserFriendlyName=84,66,49,0 ManufacturerName=66,79,69,0\n" +
+                "row InstanceName=\"" + hdmi + "\" ManufacturerName=71,83,77,0\n" +
+                "class WmiMonitorConnectionParams InstanceName:string VideoOutputTechnology:uint32\n" +
+                "row InstanceName=\"" + panel + "\" VideoOutputTechnology=2147483648\nrow InstanceName=\"" + hdmi + "\" VideoOutputTechnology=5\n" +
+                "namespace root\\Microsoft\\Windows\\Storage\n" +
+                "class MSFT_PhysicalDisk DeviceId:string FriendlyName:string Model:string MediaType:uint16 BusType:uint16 Size:uint64 HealthStatus:uint16 SpindleSpeed:uint32\n" +
+                "row DeviceId=\"0\" Model=\"SSD\" BusType=17\nrow DeviceId=\"1\" Model=\"HDD\" BusType=11\n");
+
+            Assert.Equal("Built-in display (BOE TB1)|LG monitor",
+                string.Join("|", s.Displays.Select(d => d.Name)));
+            Assert.True(s.Displays[0].Primary && s.Displays[0].Internal);
+            Assert.Equal(120, s.Displays[0].MaxHz);            // the same resolution turned; 144 Hz is another
+            Assert.Equal(200, s.Displays[0].ScalePercent);
+            Assert.Equal("HDMI", s.Displays[1].Connection);
+            Assert.Equal(61, s.Gpus[0].TempC);                 // no name matched: the discrete GPU takes it
+            Assert.True(double.IsNaN(s.Gpus[1].TempC));
+            Assert.Equal(38, s.Disks[0].TempC);
+            Assert.Equal(80, s.Disks[0].WarnC);
+            Assert.True(double.IsNaN(s.Disks[1].TempC));
+            Assert.DoesNotContain("Displays", s.Missing);
+        }
+    }
+
     [Theory]
     [InlineData("Contoso", "10", 1, true, "Laptop")]
     [InlineData("Contoso", "3", 2, true, "Laptop")]

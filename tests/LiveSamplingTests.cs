@@ -59,7 +59,9 @@ public class LiveSamplingTests
     [Fact]
     public void PdhCountersBecomeASample()
     {
-        var s = ReadPdh(
+        LiveSample s;
+        using (new StandInFile("LANMELIO_WINDOWS", "Total memory = 8000\nAvailable memory = 3000\n"))
+            s = ReadPdh(
             @"\Processor Information(_Total)\% Processor Utility = 23.5
 \Processor Information(1,0)\% Processor Utility = 30
 \Processor Information(0,1)\% Processor Utility = 120
@@ -81,6 +83,8 @@ public class LiveSamplingTests
 \Network Interface(vEthernet (WSL))\Bytes Received/sec = 7777
 ");
         Assert.Equal(23.5, s.Cpu);
+        Assert.Equal(8000, s.MemTotal);
+        Assert.Equal(3000, s.MemAvailable);
         Assert.Equal(new[] { 10d, 100d, 30d }, s.Cores);
         Assert.Equal(150, s.PerfPercent);
         Assert.Equal(3000, s.ClockMhz);         // no frequency counter: the base clock stands in
