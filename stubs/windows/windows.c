@@ -68,10 +68,9 @@ static int field(const char *what, int n, const char *name, char *out, size_t si
 
 static int numbered(const char *what, int n, const char *name, double *v)
 {
-    char s[64];
-    if (!field(what, n, name, s, sizeof s)) return 0;
-    *v = strtod(s, NULL);
-    return 1;
+    char full[64];
+    snprintf(full, sizeof full, "%s %d %s", what, n, name);
+    return number(full, v);
 }
 
 /* How many of "what 1 name", "what 2 name" … the file holds. */
