@@ -261,7 +261,7 @@ int DisplayConfigGetDeviceInfo(device_info_header *h)
     if (h->type != 2 || h->size != 420) return ERROR_INVALID_PARAMETER;
     memset(h + 1, 0, 420 - sizeof *h);
     numbered("Display", n, "output", &tech);
-    ((uint32_t *)(h + 1))[1] = (uint32_t)tech;
+    ((uint32_t *)(h + 1))[1] = (uint32_t)tech;              /* outputTechnology, after flags */
     if (!field("Display", n, "name", s, sizeof s)) s[0] = 0;
     to_utf16(s, (uint16_t *)((char *)h + 36), 64);
     if (!field("Display", n, "path", s, sizeof s)) s[0] = 0;
