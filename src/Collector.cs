@@ -73,13 +73,15 @@ namespace LanmeLio.SysInfo
                 var leftover = new List<TempReading>();
                 foreach (var r in all)
                 {
-                    // An exact name match is tried first, then a substring match in either
-                    // direction. If several readings land on one GPU, the last one wins.
-                    var gpu = s.Gpus.FirstOrDefault(g => string.Equals(g.Name, r.Label,
+                    // The label is cleaned as ReadGpus cleans the WMI name. An exact name match is
+                    // tried first, then a substring match in either direction, each among the GPUs
+                    // still without a temperature, so two cards of one name take one reading each.
+                    string label = r.Label == null ? null : r.Label.Replace("(R)", "").Replace("(TM)", "").Replace("  ", " ").Trim();
+                    var gpu = s.Gpus.FirstOrDefault(g => double.IsNaN(g.TempC) && string.Equals(g.Name, label,
                                                        StringComparison.OrdinalIgnoreCase))
-                           ?? s.Gpus.FirstOrDefault(g => r.Label != null &&
-                                                      (g.Name.IndexOf(r.Label, StringComparison.OrdinalIgnoreCase) >= 0
-                                                       || r.Label.IndexOf(g.Name, StringComparison.OrdinalIgnoreCase) >= 0));
+                           ?? s.Gpus.FirstOrDefault(g => double.IsNaN(g.TempC) && label != null &&
+                                                      (g.Name.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0
+                                                       || label.IndexOf(g.Name, StringComparison.OrdinalIgnoreCase) >= 0));
                     if (gpu != null) { gpu.TempC = r.TempC; gpu.FanRpm = r.FanRpm; }
                     else leftover.Add(r);
                 }
@@ -706,8 +708,8 @@ namespace LanmeLio.SysInfo
         public static bool IsIntegrated(string name, long vram)
         {
             string n = name ?? "";
-            // Intel Arc A/B-series cards are discrete even though the name says Intel.
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, @"\bArc\s*(A|B)\d{3}", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            // Intel Arc A/B-series cards, Pro models included, are discrete even though the name says Intel.
+            if (System.Text.RegularExpressions.Regex.IsMatch(n, @"\bArc\s*(Pro\s*)?(A|B)\d{2,3}", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                 return false;
             if (System.Text.RegularExpressions.Regex.IsMatch(n,
                 @"Intel|Adreno|Qualcomm|Mali|PowerVR", System.Text.RegularExpressions.RegexOptions.IgnoreCase))

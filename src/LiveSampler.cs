@@ -46,7 +46,8 @@ namespace LanmeLio.SysInfo
                 // Once disposed, no thread is started again.
                 if (disposed || running) return;
                 running = true;
-                // The thread is created once; later resumes only signal it.
+                // The thread is created once; later resumes only signal it. A new thread needs no
+                // signal, which would cut short the gap after its first prime.
                 if (thread == null)
                 {
                     thread = new Thread(Loop);
@@ -55,7 +56,7 @@ namespace LanmeLio.SysInfo
                     thread.SetApartmentState(ApartmentState.MTA);
                     thread.Start();
                 }
-                wake.Set();
+                else wake.Set();
             }
         }
 

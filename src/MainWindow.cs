@@ -208,14 +208,17 @@ namespace LanmeLio.SysInfo {
         private void Render(SystemSpecs s) {
             specs = s;
             notes = Notes.Build(s);
-            // Report mode writes the file and closes without showing the UI. Write errors are only
-            // logged, and the window still closes.
+            // Report mode writes the file and closes without showing the UI. A write error is
+            // logged, the window still closes and the exit code is 1.
             if (reportPath != null) {
                 bool text = reportPath.EndsWith(".txt", StringComparison.OrdinalIgnoreCase);
                 try {
                     // UTF8Encoding(false) writes no byte order mark.
                     File.WriteAllText(reportPath, text ? Report.Text(s) : Report.Html(s, notes), new UTF8Encoding(false));
-                } catch (IOException ex) { KitProgram.LogError(ex); } catch (UnauthorizedAccessException ex) { KitProgram.LogError(ex); }
+                } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException) {
+                    KitProgram.LogError(ex);
+                    Environment.ExitCode = 1;
+                }
                 // Close only after the (possibly slow) write, so the app can't exit in between.
                 Close();
                 return;

@@ -63,9 +63,10 @@ namespace LanmeLio.SysInfo
             }
             if (s.OsBuildNumber >= 22000 && !ltsc)
             {
-                // Enterprise and Education get the longer servicing dates in Windows11End.
+                // Enterprise and Education get the longer servicing dates in Windows11End; Pro
+                // Education ("ProfessionalEducation") follows Pro.
                 var business = ed.IndexOf("Enterprise", StringComparison.OrdinalIgnoreCase) >= 0
-                    || ed.IndexOf("Education", StringComparison.OrdinalIgnoreCase) >= 0;
+                    || ed.StartsWith("Education", StringComparison.OrdinalIgnoreCase);
                 string version;
                 var end = Windows11End(s.OsBuildNumber, business, out version);
                 // Unknown builds return null and get no note. The comparison is strict, so nothing

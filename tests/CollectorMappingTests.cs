@@ -17,6 +17,7 @@ public class CollectorMappingTests
     public void IsIntegratedKnowsArcApusAndSmallFrameBuffers()
     {
         Assert.False(Collector.IsIntegrated("Intel Arc A770 Graphics", 0));
+        Assert.False(Collector.IsIntegrated("Intel Arc Pro A60 Graphics", 0));
         Assert.True(Collector.IsIntegrated("Intel UHD Graphics 630", 1073741824));
         Assert.True(Collector.IsIntegrated("AMD Radeon(TM) Graphics", 0));
         Assert.True(Collector.IsIntegrated("AMD Radeon 780M", 0));

@@ -107,10 +107,14 @@ public class CollectorTests
             "Display 2 path = \\\\?\\DISPLAY#BOE0B7A#4&1f&0&UID8#{e6f07b5f-ee97-4a90-b076-33f57bf4eaa7}\n" +
             "GPU 1 LUID = 0x1\nGPU 1 type = 1\nGPU 1 name = Graphics adapter\nGPU 1 temperature = 61\n" +
             "GPU 2 LUID = 0x2\nGPU 2 type = 5\nGPU 2 name = Microsoft Basic Render Driver\nGPU 2 temperature = 90\n" +
+            "GPU 3 LUID = 0x3\nGPU 3 type = 1\nGPU 3 name = Intel(R) UHD Graphics\nGPU 3 temperature = 45\n" +
+            "GPU 4 LUID = 0x4\nGPU 4 type = 1\nGPU 4 name = NVIDIA GeForce RTX 3060\nGPU 4 temperature = 70\n" +
+            "GPU 5 LUID = 0x5\nGPU 5 type = 1\nGPU 5 name = NVIDIA GeForce RTX 3060\nGPU 5 temperature = 75\n" +
             "Drive 0 model = SSD\nDrive 0 temperature = 38\nDrive 0 warning = 80\nDrive 1 model = HDD\n"))
         {
             var s = Collect(Cimv2 + "class Win32_VideoController Name:string AdapterRAM:uint32 DriverVersion:string DriverDate:datetime\n" +
-                "row Name=\"Intel(R) UHD Graphics\"\nrow Name=\"NVIDIA GeForce RTX 3060\"\n" +
+                "row Name=\"Intel(R) UHD Graphics\"\nrow Name=\"NVIDIA GeForce RTX 3060\"\nrow Name=\"NVIDIA GeForce RTX 3060\"\n" +
+                "row Name=\"NVIDIA GeForce RTX 3050\"\n" +
                 "namespace root\\wmi\nclass WmiMonitorID InstanceName:string UserFriendlyName:uint16[] ManufacturerName:uint16[]\n" +
                 "row InstanceName=\"" + panel + "\" UserFriendlyName=84,66,49,0 ManufacturerName=66,79,69,0\n" +
                 "row InstanceName=\"" + hdmi + "\" ManufacturerName=71,83,77,0\n" +
@@ -126,8 +130,10 @@ public class CollectorTests
             Assert.Equal(120, s.Displays[0].MaxHz);            // the same resolution turned; 144 Hz is another
             Assert.Equal(200, s.Displays[0].ScalePercent);
             Assert.Equal("HDMI", s.Displays[1].Connection);
-            Assert.Equal(61, s.Gpus[0].TempC);                 // no name matched: the discrete GPU takes it
-            Assert.True(double.IsNaN(s.Gpus[1].TempC));
+            // Each named reading goes to its own GPU, "(R)" aside and one per card of the same name;
+            // the one no name matches goes to the discrete GPU still without one.
+            Assert.Equal("NVIDIA GeForce RTX 3060 70|NVIDIA GeForce RTX 3060 75|NVIDIA GeForce RTX 3050 61|Intel UHD Graphics 45",
+                string.Join("|", s.Gpus.Select(g => g.Name + " " + g.TempC)));
             Assert.Equal(38, s.Disks[0].TempC);
             Assert.Equal(80, s.Disks[0].WarnC);
             Assert.True(double.IsNaN(s.Disks[1].TempC));

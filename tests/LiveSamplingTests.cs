@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using LanmeLio.SysInfo;
@@ -21,13 +22,19 @@ public class LiveSamplingTests
         }
     }
 
-    // Counts the reads, so a pause that keeps reading shows.
+    // Counts the reads, so a pause that keeps reading shows, and times the first prime and read.
     sealed class CountingSource : ISampleSource
     {
         readonly DemoSource demo = new DemoSource();
+        readonly Stopwatch clock = Stopwatch.StartNew();
         public int Reads;
-        public void Prime() { }
-        public LiveSample Read() { Interlocked.Increment(ref Reads); return demo.Read(); }
+        public long PrimedAt = -1, FirstReadAt = -1;
+        public void Prime() { if (PrimedAt < 0) PrimedAt = clock.ElapsedMilliseconds; }
+        public LiveSample Read()
+        {
+            if (Interlocked.Increment(ref Reads) == 1) FirstReadAt = clock.ElapsedMilliseconds;
+            return demo.Read();
+        }
         public void Dispose() { }
     }
 
@@ -50,6 +57,8 @@ public class LiveSamplingTests
             sampler.Resume();
             Assert.True(SpinWait.SpinUntil(() => { lock (got) return got.Count > seen; }, 10000));
         }
+        // The first read comes a whole interval after the first prime, so its rates span one.
+        Assert.InRange(source.FirstReadAt - source.PrimedAt, 45, 5000);
         var first = got[0];
         Assert.Equal(8, first.Cores.Length);
         Assert.InRange(first.Cpu, 0, 100);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using LanmeLio.Kit;
 using LanmeLio.SysInfo;
 using Xunit;
@@ -16,6 +17,12 @@ public class MachineInfoTests
         Assert.Equal("ASUS", MachineInfo.CleanMaker("ASUSTeK COMPUTER INC."));
         Assert.Equal("Lenovo", MachineInfo.CleanMaker("LENOVO"));
         Assert.Equal("Contoso", MachineInfo.CleanMaker("Contoso Ltd."));
+
+        // Under a Turkish culture a capital I doesn't lower to i; the names match all the same.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+        try { Assert.Equal("MSI", MachineInfo.CleanMaker("MICRO-STAR INTERNATIONAL CO., LTD")); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -67,5 +69,29 @@ public class MainWindowTests
         Assert.Contains(title, titles);
         Assert.True(titles.Count > 10);
         Assert.True(reread, "F5 did not bring the view back");
+    }
+
+    // A chart whose series hold only gaps (a counter this PC doesn't report) shows its EmptyText,
+    // as one with no series does.
+    [Fact]
+    public void ChartOfOnlyGapsShowsItsEmptyText()
+    {
+        var theme = new Theme();
+        byte[] Paint(ChartSeries[] data)
+        {
+            using (var card = new ChartCard(theme, "CPU clock") { EmptyText = "Clock speed isn't reported on this PC." })
+            using (var png = new MemoryStream())
+            {
+                card.Size = new Size(400, card.MeasureHeight(400));
+                card.SetData(data, null);
+                using (var bmp = new Bitmap(card.Width, card.Height))
+                {
+                    card.DrawToBitmap(bmp, new Rectangle(Point.Empty, card.Size));
+                    bmp.Save(png, ImageFormat.Png);
+                }
+                return png.ToArray();
+            }
+        }
+        Assert.Equal(Paint(null), Paint(new[] { new ChartSeries("Effective clock", Color.Green, new[] { double.NaN, double.NaN }) }));
     }
 }

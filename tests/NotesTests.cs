@@ -25,6 +25,10 @@ public class NotesTests
         var update = Note(s, "Windows 11 23H2 no longer gets security updates");
         Assert.Null(update.Url);
         Assert.Equal("ms-settings:windowsupdate", update.Settings);
+        s.OsEdition = "ProfessionalEducation";   // Pro Education is serviced as Pro
+        Assert.StartsWith("Home and Pro editions", Note(s, "Windows 11 23H2").Detail);
+        s.OsEdition = "Education";
+        Assert.StartsWith("Enterprise and Education editions", Note(s, "Windows 11 23H2").Detail);
         Assert.Equal(Site + "apps/system-info", SiteLinks.Go("/apps/system-info", null));
     }
 

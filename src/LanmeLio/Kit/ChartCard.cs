@@ -57,10 +57,10 @@ namespace LanmeLio.Kit
         /// <summary>Number format of the axis labels (invariant culture).</summary>
         public string YFormat { get; set; }
 
-        /// <summary>Shown instead of the plot when there is no series.</summary>
+        /// <summary>Shown instead of the plot when no series has a point.</summary>
         public string EmptyText { get; set; }
 
-        /// <summary>The series to draw; null or none shows EmptyText. Line charts draw no x labels, so labels is unused.</summary>
+        /// <summary>The series to draw; null, none or only gaps shows EmptyText. Line charts draw no x labels, so labels is unused.</summary>
         public void SetData(IEnumerable<ChartSeries> data, IEnumerable<string> labels)
         {
             series = data != null ? data.ToArray() : new ChartSeries[0];
@@ -98,7 +98,7 @@ namespace LanmeLio.Kit
         {
             Rectangle r = ContentRect;
             int smallH = Ui.Measure("Ag", T.Small).Height;
-            if (series.Length == 0)
+            if (series.All(x => x.Values.All(Double.IsNaN)))
             {
                 string text = EmptyText ?? "No data yet.";
                 Size s = Ui.Measure(text, T.Body);

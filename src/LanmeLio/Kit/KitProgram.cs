@@ -25,7 +25,7 @@ namespace LanmeLio.Kit
             return Array.Exists(args, a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>Runs the window the factory makes; the exit code is 0, or 1 when start-up or the loop threw.</summary>
+        /// <summary>Runs the window the factory makes; the exit code is Environment.ExitCode (0 unless the window set it), or 1 when start-up or the loop threw.</summary>
         public static int Run(string[] args, Func<string[], Form> factory)
         {
             Application.EnableVisualStyles();
@@ -40,7 +40,7 @@ namespace LanmeLio.Kit
                 {
                     Application.Run(window);
                 }
-                return 0;
+                return Environment.ExitCode;
             }
             catch (Exception ex)
             {

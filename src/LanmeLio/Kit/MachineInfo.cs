@@ -59,7 +59,7 @@ namespace LanmeLio.Kit
             {
                 string all = Manufacturer + " " + Model + " " + ProductCode;
                 return Regex.IsMatch(all, @"virtual|vmware|qemu|\bkvm\b|bochs|parallels|innotek|^\s*xen\b|hvm domu",
-                    RegexOptions.IgnoreCase);
+                    RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             }
         }
 
@@ -153,7 +153,7 @@ namespace LanmeLio.Kit
             @"^(to be filled by o\.?e\.?m\.?|system (product name|manufacturer|version|family|sku)|default string|" +
             @"not applicable|not specified|not available|n/?a|none|null|unknown|invalid|o\.?e\.?m\.?|x\.x+|0+|" +
             @"base board (product name|manufacturer)|type\d? ?-? ?(board )?product ?(name|config ?id)\d*)$",
-            RegexOptions.IgnoreCase);
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>The value trimmed, or null when blank or vendor placeholder junk.</summary>
         public static string Useful(string raw)
@@ -164,7 +164,7 @@ namespace LanmeLio.Kit
 
         private static readonly Regex Suffix = new Regex(
             @"[\s,]+(inc\.?|incorporated|corporation|corp\.?|co\.?,?\s*ltd\.?|ltd\.?|limited|llc|gmbh|ag|s\.a\.|b\.v\.|co\.?)$",
-            RegexOptions.IgnoreCase);
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>The short maker name: "Dell Inc." gives "Dell", "ASUSTeK COMPUTER INC." gives "ASUS".</summary>
         public static string CleanMaker(string raw)
@@ -177,7 +177,7 @@ namespace LanmeLio.Kit
                 { "Dell", "Dell" }, { "Gigabyte", "Gigabyte" }, { "Samsung", "Samsung" }, { "Fujitsu", "Fujitsu" },
             };
             for (int i = 0; i < known.GetLength(0); i++)
-                if (Regex.IsMatch(s, "^" + Regex.Escape(known[i, 0]) + @"(\b|TeK)", RegexOptions.IgnoreCase)) return known[i, 1];
+                if (Regex.IsMatch(s, "^" + Regex.Escape(known[i, 0]) + @"(\b|TeK)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)) return known[i, 1];
             string prev;
             do { prev = s; s = Suffix.Replace(s, ""); } while (s != prev);
             // "LENOVO" reads "Lenovo"; short capitals such as "MSI" or "NEC" stay.
