@@ -73,10 +73,10 @@ namespace LanmeLio.SysInfo
                 var leftover = new List<TempReading>();
                 foreach (var r in all)
                 {
-                    // The label is cleaned as ReadGpus cleans the WMI name. An exact name match is
+                    // The label is cleaned by CleanMarks, as ReadGpus cleans the WMI name. An exact name match is
                     // tried first, then a substring match in either direction, each among the GPUs
                     // still without a temperature, so two cards of one name take one reading each.
-                    string label = r.Label == null ? null : r.Label.Replace("(R)", "").Replace("(TM)", "").Replace("  ", " ").Trim();
+                    string label = CleanMarks(r.Label);
                     var gpu = s.Gpus.FirstOrDefault(g => double.IsNaN(g.TempC) && string.Equals(g.Name, label,
                                                        StringComparison.OrdinalIgnoreCase))
                            ?? s.Gpus.FirstOrDefault(g => double.IsNaN(g.TempC) && label != null &&
@@ -605,7 +605,7 @@ namespace LanmeLio.SysInfo
                 string name = Wmi.Str(row, "Name");
                 if (name == null) continue;
                 var g = new GpuSpec();
-                g.Name = name.Replace("(R)", "").Replace("(TM)", "").Replace("  ", " ").Trim();
+                g.Name = CleanMarks(name);
 
                 // AdapterRAM is a 32-bit value and wrong on cards above 4 GB, so the registry's
                 // 64-bit size wins where there is one.
@@ -637,6 +637,10 @@ namespace LanmeLio.SysInfo
             s.Gpus.AddRange(real.OrderBy(g => g.Integrated ? 1 : 0).ThenByDescending(g => g.VramBytes));
             if (s.Gpus.Count == 0) lock (s.Missing) s.Missing.Add("Graphics");
         }
+
+        /// <summary>"Intel(R) Iris(R) Xe Graphics" → "Intel Iris Xe Graphics": the adapter name as listed and matched to its sensors.</summary>
+        private static string CleanMarks(string name)
+            => name == null ? null : name.Replace("(R)", "").Replace("(TM)", "").Replace("  ", " ").Trim();
 
         /// <summary>
         /// 64-bit adapter memory sizes from the display-adapter registry class, keyed by adapter name.
