@@ -74,13 +74,13 @@ namespace LanmeLio.SysInfo {
             MinimumWindowSize = new Size(820, 600);
             PrivacyText = "System Info reads hardware details from Windows on this PC (WMI, performance counters and drivers) without admin rights. It never collects serial numbers, MAC or IP addresses, product keys, user or computer names, and it sends nothing: the only network use is opening lanmelio.com pages in your browser when you click a link. Reports are saved only where you choose.";
 
-            specsButton = AddHeaderButton("Specs", "\uE7F8", ButtonKind.Primary, "Everything about this PC", delegate {
+            specsButton = AddHeaderButton("Specs", Glyphs.Computer, ButtonKind.Primary, "Everything about this PC", delegate {
                 SwitchView(false);
             });
-            monitorButton = AddHeaderButton("Live monitor", "\uE9D2", ButtonKind.Secondary, "CPU, memory, GPU, disks, network and temperatures, every second", delegate {
+            monitorButton = AddHeaderButton("Live monitor", Glyphs.Chart, ButtonKind.Secondary, "CPU, memory, GPU, disks, network and temperatures, every second", delegate {
                 SwitchView(true);
             });
-            copyButton = AddHeaderButton("Copy specs", "\uE8C8", ButtonKind.Secondary, "Copy a plain-text spec list (no serial numbers or names)", CopySpecs);
+            copyButton = AddHeaderButton("Copy specs", Glyphs.Copy, ButtonKind.Secondary, "Copy a plain-text spec list (no serial numbers or names)", CopySpecs);
             AddStandardButtons("/apps/system-info");
 
             // --- Specs view cards ---
@@ -107,9 +107,9 @@ namespace LanmeLio.SysInfo {
 
             shareCard = new ActionsCard(T, "Share your specs");
             shareCard.SetText("Copy a clean spec list for a forum post, a buyer or tech support, or save it as an HTML report. Serial numbers, network addresses, user and computer names are never included.");
-            shareCard.AddAction("Copy specs", ButtonKind.Primary, "\uE8C8", CopySpecs);
-            shareCard.AddAction("Save report", ButtonKind.Secondary, "\uE74E", SaveReport);
-            demoButton = shareCard.AddAction("Show demo", ButtonKind.Link, "\uE768", ToggleDemo);
+            shareCard.AddAction("Copy specs", ButtonKind.Primary, Glyphs.Copy, CopySpecs);
+            shareCard.AddAction("Save report", ButtonKind.Secondary, Glyphs.Save, SaveReport);
+            demoButton = shareCard.AddAction("Show demo", ButtonKind.Link, Glyphs.Play, ToggleDemo);
 
             tools = new ToolsCard(T, this);
 
@@ -200,8 +200,8 @@ namespace LanmeLio.SysInfo {
                 delegate(Exception ex) {
                     KitProgram.LogError(ex);
                     MessageCard mc = ShowMessage(Tone.Bad, "Couldn't read this PC's specs", ex.Message);
-                    mc.AddAction("Try again", ButtonKind.Primary, "\uE72C", Start);
-                    mc.AddAction("Show demo", ButtonKind.Secondary, "\uE768", delegate { demo = true; Start(); });
+                    mc.AddAction("Try again", ButtonKind.Primary, Glyphs.Refresh, Start);
+                    mc.AddAction("Show demo", ButtonKind.Secondary, Glyphs.Play, delegate { demo = true; Start(); });
                 });
         }
 
@@ -553,7 +553,7 @@ namespace LanmeLio.SysInfo {
             List<Item> gpuItems = new List<Item>();
             foreach (GpuSpec g in s.Gpus) {
                 Item gi = new Item(Tone.Info, g.Name, null);
-                gi.Glyph = "\uE7FC";
+                gi.Glyph = MoreGlyphs.Gpu;
                 gi.Value = g.Integrated
                     ? (g.VramBytes > 0 ? Fmt.Memory(g.VramBytes) + " + shared" : "Shared")
                     : (g.VramBytes > 0 ? Fmt.Memory(g.VramBytes) : null);
@@ -579,7 +579,7 @@ namespace LanmeLio.SysInfo {
             }
             foreach (DisplaySpec d in s.Displays) {
                 Item di = new Item(Tone.Info, d.Name, null);
-                di.Glyph = "\uE7F4";
+                di.Glyph = Glyphs.Display;
                 if (d.Width > 0) {
                     di.Value = d.Width + " × " + d.Height;
                 }
@@ -640,7 +640,7 @@ namespace LanmeLio.SysInfo {
             foreach (DiskSpec d in s.Disks) {
                 Tone t = d.Health == "Unhealthy" ? Tone.Bad : d.Health == "Warning" ? Tone.Warn : Tone.Info;
                 Item di = new Item(t, d.Model, null);
-                di.Glyph = d.Bus == "USB" ? "\uE88E" : "\uEDA2";
+                di.Glyph = d.Bus == "USB" ? Glyphs.Usb : Glyphs.HardDrive;
                 di.Value = SpecText.DiskSize(d.SizeBytes);
                 di.Chip(SpecText.DiskKind(d), Tone.Neutral);
                 if (d.IsSystem) {
@@ -690,7 +690,7 @@ namespace LanmeLio.SysInfo {
             List<Item> netItems = new List<Item>();
             foreach (NetSpec n in s.Network) {
                 Item ni = new Item(n.Connected == true ? Tone.Good : Tone.Neutral, n.Name, null);
-                ni.Glyph = n.Kind == "Wi-Fi" ? "\uE701" : n.Kind == "Ethernet" ? "\uE839" : "\uEC05";
+                ni.Glyph = n.Kind == "Wi-Fi" ? Glyphs.Wifi : n.Kind == "Ethernet" ? MoreGlyphs.Ethernet : MoreGlyphs.Network;
                 ni.Value = n.Connected == false ? "Not connected" : SpecText.Link(n.SpeedBps);
                 ni.Chip(n.Kind, Tone.Neutral);
                 if (n.WifiStandard != null) {
@@ -1274,18 +1274,18 @@ namespace LanmeLio.SysInfo {
             List<Item> items = new List<Item>();
             if (!double.IsNaN(s.CpuTempC)) {
                 Item cpu = new Item(TempTone(s.CpuTempC, 90), "CPU", "Package temperature via " + s.CpuTempSource + " (running on this PC).");
-                cpu.Glyph = "\uE950";
+                cpu.Glyph = Glyphs.Processor;
                 cpu.Value = Fmt.Celsius(s.CpuTempC);
                 items.Add(cpu);
             } else {
                 Item cpu = new Item(Tone.Neutral, "CPU", "CPU temperature is not reported to Windows on this PC. Reading it needs a vendor or monitoring driver; if LibreHardwareMonitor is running, its value appears here.");
-                cpu.Glyph = "\uE950";
+                cpu.Glyph = Glyphs.Processor;
                 cpu.Value = "Not reported";
                 items.Add(cpu);
             }
             if (s.ZoneTrusted && !double.IsNaN(s.TempC)) {
                 Item zone = new Item(TempTone(s.TempC, 90), "Thermal zone (ACPI)", "Board sensor reported by the firmware. On many laptops it follows the CPU, but it isn't the CPU core sensor.");
-                zone.Glyph = "\uE9CA";
+                zone.Glyph = Glyphs.Temperature;
                 zone.Value = Fmt.Celsius(s.TempC);
                 items.Add(zone);
             }
@@ -1309,7 +1309,7 @@ namespace LanmeLio.SysInfo {
                 // The threshold is the drive's own warning temperature if it reports one, else 70
                 // °C for drives and 85 °C for GPUs.
                 Item it = new Item(reported ? TempTone(r.TempC, r.Kind == "Drive" && r.WarnC > 0 ? r.WarnC : r.Kind == "Drive" ? 70 : 85) : Tone.Neutral, r.Label, detail);
-                it.Glyph = r.Kind == "GPU" ? "\uE7FC" : "\uEDA2";
+                it.Glyph = r.Kind == "GPU" ? MoreGlyphs.Gpu : Glyphs.HardDrive;
                 it.Value = reported ? Fmt.Celsius(r.TempC) : "Not reported";
                 items.Add(it);
             }
@@ -1349,17 +1349,17 @@ namespace LanmeLio.SysInfo {
         private void UpdateAbout() {
             List<Item> items = new List<Item>();
             Item i1 = new Item(Tone.Info, "Updated every second", "Windows performance counters, about 2 minutes of history. Sampling pauses while this view is hidden or the window is minimized.");
-            i1.Glyph = "\uE823";
+            i1.Glyph = Glyphs.Clock;
             items.Add(i1);
             Item i2 = new Item(Tone.Info, "Monitor overhead", "CPU time used by System Info itself for sampling and drawing, as a share of all " + Environment.ProcessorCount + " logical processors.");
-            i2.Glyph = "\uE950";
+            i2.Glyph = Glyphs.Processor;
             i2.Value = double.IsNaN(overhead) ? "measuring…" : overhead.ToString(overhead < 1 ? "0.0#" : "0.0", C) + "% CPU";
             items.Add(i2);
             Item i3 = new Item(Tone.Info, "How values are measured", "CPU: % Processor Utility, as in Task Manager. GPU: busiest engine of each type. Disk: all physical drives, active time of the busiest one. Network: all adapters.");
-            i3.Glyph = "\uE9D2";
+            i3.Glyph = Glyphs.Chart;
             items.Add(i3);
             Item i4 = new Item(Tone.Info, "Temperature sources", "GPU from the graphics driver, drives from the storage driver, ACPI thermal zones from the firmware. Zones stuck at a fixed placeholder value are hidden.");
-            i4.Glyph = "\uE9CA";
+            i4.Glyph = Glyphs.Temperature;
             items.Add(i4);
             if (Changed(aboutCard, Signature(items))) {
                 aboutCard.SetItems(items);

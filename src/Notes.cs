@@ -55,9 +55,9 @@ namespace LanmeLio.SysInfo
                 list.Add(new Note
                 {
                     Tone = today >= new DateTime(2026, 10, 13) ? Tone.Bad : Tone.Warn,
-                    Glyph = "\uEA18", Title = "Windows 10 no longer gets security updates",
+                    Glyph = Glyphs.Shield, Title = "Windows 10 no longer gets security updates",
                     Detail = "Microsoft support for Windows 10 ended on Oct 14, 2025, " + after + " Move to Windows 11 if this PC qualifies — the guide shows how to check.",
-                    ActionText = "Windows 11 upgrade guide", ActionGlyph = "\uE8E5", Url = SiteLinks.Go("guide", SiteLinks.P("topic", "windows-11-upgrade"))
+                    ActionText = "Windows 11 upgrade guide", ActionGlyph = Glyphs.Open, Url = SiteLinks.Go("guide", SiteLinks.P("topic", "windows-11-upgrade"))
                 });
                 return;
             }
@@ -75,10 +75,10 @@ namespace LanmeLio.SysInfo
                 {
                     list.Add(new Note
                     {
-                        Tone = Tone.Warn, Glyph = "\uEA18",
+                        Tone = Tone.Warn, Glyph = Glyphs.Shield,
                         Title = "Windows 11 " + (version ?? "") + " no longer gets security updates",
                         Detail = (business ? "Enterprise and Education" : "Home and Pro") + " editions of version " + version + " reached end of servicing on " + end.Value.ToString("MMM d, yyyy", C) + ". Install the latest Windows 11 version from Windows Update — it's free.",
-                        ActionText = "Open Windows Update", ActionGlyph = "\uE72C", Settings = "ms-settings:windowsupdate"
+                        ActionText = "Open Windows Update", ActionGlyph = Glyphs.Refresh, Settings = "ms-settings:windowsupdate"
                     });
                 }
             }
@@ -128,7 +128,7 @@ namespace LanmeLio.SysInfo
                 int slots = Math.Max(1, mem.SlotsTotal), target = 16, count = slots >= 2 ? 2 : 1;
                 var n = new Note
                 {
-                    Tone = gb < 8 ? Tone.Bad : Tone.Warn, Glyph = "\uE964",
+                    Tone = gb < 8 ? Tone.Bad : Tone.Warn, Glyph = Glyphs.Memory,
                     Title = gb < 8 ? gb + " GB of RAM is not enough for Windows 11 today" : "8 GB of RAM is the practical minimum for Windows 11 today",
                     Detail = "16 GB is recommended for a browser with many tabs, video calls and Office at the same time."
                 };
@@ -136,7 +136,7 @@ namespace LanmeLio.SysInfo
                 {
                     // The slot count is shown only when the firmware reports slots.
                     n.Detail += " This PC uses " + kind.Trim() + (mem.SlotsTotal > 0 ? " with " + mem.SlotsUsed + " of " + mem.SlotsTotal + " slots in use" : "") + ".";
-                    n.ActionText = "Find compatible RAM"; n.ActionGlyph = "\uE7BF";
+                    n.ActionText = "Find compatible RAM"; n.ActionGlyph = Glyphs.Cart;
                     n.Url = SiteLinks.Go("ram", SiteLinks.With(Machine(s), "type", type, "form", form, "speed", speed > 0 ? speed.ToString(C) : null,
                         "size", (target / count).ToString(C), "count", count.ToString(C)));
                 }
@@ -150,9 +150,9 @@ namespace LanmeLio.SysInfo
                 // Again split per module: 2 × 16 GB, or 1 × 32 GB for a single slot.
                 list.Add(new Note
                 {
-                    Tone = Tone.Info, Glyph = "\uE964", Title = "Memory can be upgraded",
+                    Tone = Tone.Info, Glyph = Glyphs.Memory, Title = "Memory can be upgraded",
                     Detail = "16 GB of " + kind.Trim() + " in " + mem.SlotsUsed + " of " + mem.SlotsTotal + (mem.SlotsTotal == 1 ? " slot" : " slots") + (mem.MaxBytes > 0 ? ". The firmware reports support for up to " + Fmt.Memory(mem.MaxBytes) : "") + ". 32 GB helps with large spreadsheets, photo editing and virtual machines.",
-                    ActionText = "See RAM upgrades", ActionGlyph = "\uE7BF",
+                    ActionText = "See RAM upgrades", ActionGlyph = Glyphs.Cart,
                     Url = SiteLinks.Go("ram", SiteLinks.With(Machine(s), "type", type, "form", form, "speed", speed > 0 ? speed.ToString(C) : null, "size", (32 / count).ToString(C), "count", count.ToString(C)))
                 });
             }
@@ -188,9 +188,9 @@ namespace LanmeLio.SysInfo
                 var tier = Tier(sys.SizeBytes / 1000000000.0);
                 list.Add(new Note
                 {
-                    Tone = Tone.Warn, Glyph = "\uEDA2", Title = "Windows runs from a hard disk",
+                    Tone = Tone.Warn, Glyph = Glyphs.HardDrive, Title = "Windows runs from a hard disk",
                     Detail = "Moving Windows to an SSD is the single biggest speed-up for this PC: faster start-up, apps and updates. A 2.5-inch SATA SSD replaces this drive directly.",
-                    ActionText = "See SSDs that fit", ActionGlyph = "\uE7BF",
+                    ActionText = "See SSDs that fit", ActionGlyph = Glyphs.Cart,
                     Url = SiteLinks.Go("ssd", SiteLinks.With(Machine(s), "interface", "sata", "form", "2.5in",
                         "size", Math.Max(500, tier).ToString(C), "current", tier.ToString(C)))
                 });
@@ -206,7 +206,7 @@ namespace LanmeLio.SysInfo
                 {
                     var n = new Note
                     {
-                        Tone = freeGb < 5 ? Tone.Bad : Tone.Warn, Glyph = "\uEDA2",
+                        Tone = freeGb < 5 ? Tone.Bad : Tone.Warn, Glyph = Glyphs.HardDrive,
                         Title = "Drive " + vol.Letter + ": is almost full",
                         Detail = "Only " + Fmt.Bytes(vol.FreeBytes) + " free of " + Fmt.Bytes(vol.SizeBytes) + " (" + Math.Round(freeP * 100).ToString("0", C) + "%). Windows needs about 20 GB free for updates. Clean up with Settings › Storage, or move to a larger SSD."
                     };
@@ -217,7 +217,7 @@ namespace LanmeLio.SysInfo
                         var tier = Tier(sys.SizeBytes / 1000000000.0);
                         // Buses other than NVMe, SATA and ATA pass a null interface.
                         var iface = sys.Bus == "NVMe" ? "nvme" : (sys.Bus == "SATA" || sys.Bus == "ATA") ? "sata" : null;
-                        n.ActionText = "See bigger SSDs"; n.ActionGlyph = "\uE7BF";
+                        n.ActionText = "See bigger SSDs"; n.ActionGlyph = Glyphs.Cart;
                         n.Url = SiteLinks.Go("ssd", SiteLinks.With(Machine(s), "interface", iface, "size", NextTier(tier).ToString(C), "current", tier.ToString(C)));
                     }
                     list.Add(n);
@@ -228,10 +228,10 @@ namespace LanmeLio.SysInfo
             {
                 list.Add(new Note
                 {
-                    Tone = d.Health == "Unhealthy" ? Tone.Bad : Tone.Warn, Glyph = "\uEDA2",
+                    Tone = d.Health == "Unhealthy" ? Tone.Bad : Tone.Warn, Glyph = Glyphs.HardDrive,
                     Title = d.Model + " reports a health problem",
                     Detail = "Windows marks this drive as \"" + d.Health.ToLowerInvariant() + "\". Back up important files now and check the drive's health details.",
-                    ActionText = "Drive health guide", ActionGlyph = "\uE8E5", Url = SiteLinks.Go("guide", SiteLinks.P("topic", "ssd-health"))
+                    ActionText = "Drive health guide", ActionGlyph = Glyphs.Open, Url = SiteLinks.Go("guide", SiteLinks.P("topic", "ssd-health"))
                 });
             }
         }
@@ -250,12 +250,12 @@ namespace LanmeLio.SysInfo
             var pct = (int)Math.Round((1 - wear) * 100);
             list.Add(new Note
             {
-                Tone = wear >= 0.40 ? Tone.Bad : Tone.Warn, Glyph = "\uE850",
+                Tone = wear >= 0.40 ? Tone.Bad : Tone.Warn, Glyph = Glyphs.Battery,
                 Title = "Battery holds " + pct + "% of its original capacity",
                 Detail = "Full charge " + Fmt.WattHours(b.FullMwh / 1000.0) + " of " + Fmt.WattHours(b.DesignMwh / 1000.0) + " design"
                     + (b.Cycles > 0 ? " after " + b.Cycles.ToString("N0", C) + " charge cycles" : "")
                     + ". " + (wear >= 0.40 ? "Expect much shorter runtime than when new — a replacement brings it back." : "Runtime is noticeably shorter than when new."),
-                ActionText = "Find a replacement battery", ActionGlyph = "\uE7BF",
+                ActionText = "Find a replacement battery", ActionGlyph = Glyphs.Cart,
                 Url = SiteLinks.Go("battery", SiteLinks.With(Machine(s), "pn", b.PartName, "wh", b.DesignMwh > 0 ? SiteLinks.Num(Math.Round(b.DesignMwh / 1000.0)) : null))
             });
         }
@@ -267,24 +267,24 @@ namespace LanmeLio.SysInfo
             if (s.Cpu.VirtualizationOff)
                 list.Add(new Note
                 {
-                    Tone = Tone.Info, Glyph = "\uE950", Title = "CPU virtualization is turned off",
+                    Tone = Tone.Info, Glyph = Glyphs.Processor, Title = "CPU virtualization is turned off",
                     Detail = "It's needed for WSL, Windows Sandbox, Android emulators and virtual machines. If you use any of them, enable " + (s.Cpu.Vendor == "AMD" ? "SVM" : "Intel VT-x") + " in the UEFI/BIOS setup."
                 });
             // Only desktops that aren't VMs, have at least one network adapter and have no Wi-Fi.
             if (!s.IsLaptop && !s.IsVm && !s.Devices.HasWifi && s.Network.Count > 0)
                 list.Add(new Note
                 {
-                    Tone = Tone.Info, Glyph = "\uE701", Title = "No Wi-Fi adapter",
+                    Tone = Tone.Info, Glyph = Glyphs.Wifi, Title = "No Wi-Fi adapter",
                     Detail = "This PC only has wired networking. A small USB Wi-Fi 6 adapter adds wireless in a minute — no tools needed.",
-                    ActionText = "See Wi-Fi adapters", ActionGlyph = "\uE7BF", Url = SiteLinks.Go("wifi-adapter", SiteLinks.P("standard", "wifi6", "form", "usb"))
+                    ActionText = "See Wi-Fi adapters", ActionGlyph = Glyphs.Cart, Url = SiteLinks.Go("wifi-adapter", SiteLinks.P("standard", "wifi6", "form", "usb"))
                 });
             // Needs a known model, since the link targets that exact machine.
             if (s.IsLaptop && s.ModelKnown)
                 list.Add(new Note
                 {
-                    Tone = Tone.Info, Glyph = "\uE7F8", Title = "Parts for your " + s.DisplayName,
+                    Tone = Tone.Info, Glyph = Glyphs.Computer, Title = "Parts for your " + s.DisplayName,
                     Detail = "Batteries, chargers, keyboards, screens, fans and upgrades that fit this exact model.",
-                    ActionText = "Find parts", ActionGlyph = "\uE7BF", Url = SiteLinks.Go("laptop", Machine(s))
+                    ActionText = "Find parts", ActionGlyph = Glyphs.Cart, Url = SiteLinks.Go("laptop", Machine(s))
                 });
         }
     }
