@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Management;
+using System.Text.RegularExpressions;
 using System.Threading;
 using LanmeLio.Kit;
 using Microsoft.Win32;
@@ -285,8 +286,8 @@ namespace LanmeLio.SysInfo
 
             // Only keep a designation that looks like a real socket name.
             string socket = Useful(first, "SocketDesignation");
-            if (socket != null && System.Text.RegularExpressions.Regex.IsMatch(
-                    socket, @"^(FC)?LGA|^AM\d|^sTR|^SP\d|^TR\d|^Socket|^FM\d|^PGA", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            if (socket != null && Regex.IsMatch(
+                    socket, @"^(FC)?LGA|^AM\d|^sTR|^SP\d|^TR\d|^Socket|^FM\d|^PGA", RegexOptions.IgnoreCase))
                 c.Socket = socket;
 
             // Level 3 is the primary (L1) cache in CIM's numbering.
@@ -358,13 +359,13 @@ namespace LanmeLio.SysInfo
         {
             if (string.IsNullOrWhiteSpace(raw)) return null;
             string n = raw.Replace("(R)", "").Replace("(r)", "").Replace("(TM)", "").Replace("(tm)", "");
-            n = System.Text.RegularExpressions.Regex.Replace(n, @"\s+@\s*[\d.]+\s*GHz", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            n = Regex.Replace(n, @"\s+@\s*[\d.]+\s*GHz", "", RegexOptions.IgnoreCase);
             // This must run before the generic "Processor" removal on the next line. Otherwise "…
             // 8-Core Processor" would first become "… 8-Core" and this suffix would no longer
             // match.
-            n = System.Text.RegularExpressions.Regex.Replace(n, @"\s+\d+-Core Processor\s*$", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            n = System.Text.RegularExpressions.Regex.Replace(n, @"\s+(CPU|Processor)\b", " ", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            n = System.Text.RegularExpressions.Regex.Replace(n, @"\s{2,}", " ");
+            n = Regex.Replace(n, @"\s+\d+-Core Processor\s*$", "", RegexOptions.IgnoreCase);
+            n = Regex.Replace(n, @"\s+(CPU|Processor)\b", " ", RegexOptions.IgnoreCase);
+            n = Regex.Replace(n, @"\s{2,}", " ");
             return n.Trim();
         }
 
@@ -376,10 +377,9 @@ namespace LanmeLio.SysInfo
             mem.UsableBytes = s.Machine.TotalRamBytes;       // already corrected where WMI lied
             // UsableBytes falls back to the native total only when MachineInfo had nothing.
             if (mem.UsableBytes <= 0 && NativeMethods.Memory(out long physTotal, out _)) mem.UsableBytes = physTotal;
-            var wanted =
-                 "SELECT BankLabel, DeviceLocator, Capacity, SMBIOSMemoryType, MemoryType, Speed, " +
-                "ConfiguredClockSpeed, FormFactor, Manufacturer, PartNumber FROM Win32_PhysicalMemory";
-            var rows = Q(Cimv2, wanted,
+            var rows = Q(Cimv2,
+                "SELECT BankLabel, DeviceLocator, Capacity, SMBIOSMemoryType, MemoryType, Speed, " +
+                "ConfiguredClockSpeed, FormFactor, Manufacturer, PartNumber FROM Win32_PhysicalMemory",
                 "SELECT BankLabel, DeviceLocator, Capacity, MemoryType, Speed, " +
                 "FormFactor, Manufacturer, PartNumber FROM Win32_PhysicalMemory");
 
@@ -409,9 +409,9 @@ namespace LanmeLio.SysInfo
                     // Anything shorter than three characters counts as no part number.
                     if (part.Length < 3
                         // "0000", "FFFF" and the like are placeholders rather than part numbers.
-                        || System.Text.RegularExpressions.Regex.IsMatch(part,
+                        || Regex.IsMatch(part,
                                @"^(0+|F+|Undefined|Unknown|Module\s*Part.*|Part\s*Num.*|NOT AVAILABLE|\[Empty\])$",
-                               System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                               RegexOptions.IgnoreCase))
                         part = null;
                 }
                 module.Part = part;
@@ -457,8 +457,8 @@ namespace LanmeLio.SysInfo
                 for (int i = 0; i < mem.Modules.Count; i++)
                 {
                     var k = slotLabels[i].Key;
-                    var m = System.Text.RegularExpressions.Regex.Match(k ?? "", @"Channel\s*([A-H])",
-                        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    var m = Regex.Match(k ?? "", @"Channel\s*([A-H])",
+                        RegexOptions.IgnoreCase);
                     mem.Modules[i].Slot = "Slot " + (i + 1) + (m.Success ? " · Channel " + m.Groups[1].Value.ToUpperInvariant() : "");
                 }
             }
@@ -561,7 +561,7 @@ namespace LanmeLio.SysInfo
             // Lookups are uppercase with the spaces removed, so "Sk Hynix" and "SKHYNIX" compare
             // the same.
             string key = m.ToUpperInvariant().Replace(" ", "");
-            if (System.Text.RegularExpressions.Regex.IsMatch(key, @"^(0+|F+|UNKNOWN|UNDEFINED|MANUFACTURER\d*|NOTAVAILABLE)$"))
+            if (Regex.IsMatch(key, @"^(0+|F+|UNKNOWN|UNDEFINED|MANUFACTURER\d*|NOTAVAILABLE)$"))
                 return null;
             var jedec = new Dictionary<string, string>
             {
@@ -581,7 +581,7 @@ namespace LanmeLio.SysInfo
             // its vendor.
             if (jedec.TryGetValue(key, out mapped)) return mapped;
             // Any other bare hex ID is unknown.
-            if (System.Text.RegularExpressions.Regex.IsMatch(key, @"^[0-9A-F]{4,16}$")) return null;
+            if (Regex.IsMatch(key, @"^[0-9A-F]{4,16}$")) return null;
             if (key.StartsWith("SAMSUNG")) return "Samsung";
             if (key.StartsWith("SKHYNIX") || key.StartsWith("HYNIX")) return "SK hynix";
             if (key.StartsWith("MICRON")) return "Micron";
@@ -665,7 +665,7 @@ namespace LanmeLio.SysInfo
                     {
                         // Adapter subkeys are 4-digit ("0000", "0001"…); everything else in the class is
                         // something else.
-                        if (!System.Text.RegularExpressions.Regex.IsMatch(sub, @"^\d{4}$")) continue;
+                        if (!Regex.IsMatch(sub, @"^\d{4}$")) continue;
                         // A subkey that can't be opened is skipped without ending the loop over
                         // the others.
                         try
@@ -713,15 +713,15 @@ namespace LanmeLio.SysInfo
         {
             string n = name ?? "";
             // Intel Arc A/B-series cards, Pro models included, are discrete even though the name says Intel.
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, @"\bArc\s*(Pro\s*)?(A|B)\d{2,3}", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(n, @"\bArc\s*(Pro\s*)?(A|B)\d{2,3}", RegexOptions.IgnoreCase))
                 return false;
-            if (System.Text.RegularExpressions.Regex.IsMatch(n,
-                @"Intel|Adreno|Qualcomm|Mali|PowerVR", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(n,
+                @"Intel|Adreno|Qualcomm|Mali|PowerVR", RegexOptions.IgnoreCase))
                 return true;
             // AMD's APU naming: "AMD Radeon(TM) Graphics", "Vega 8 Graphics", "Radeon 780M".
-            if (System.Text.RegularExpressions.Regex.IsMatch(n,
+            if (Regex.IsMatch(n,
                 @"Radeon\s*(\(TM\)\s*)?(Graphics|Vega\s*\d*\s*Graphics|\d{3}M\b)|Vega \d+ Graphics",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return true;
+                RegexOptions.IgnoreCase)) return true;
             if (n.IndexOf("Basic Display", StringComparison.OrdinalIgnoreCase) >= 0) return false;
             // Some integrated parts do report a small dedicated share (BIOS UMA frame buffer).
             return vram > 0 && vram < 512L << 20;
@@ -759,7 +759,7 @@ namespace LanmeLio.SysInfo
                     // WMI monitor instance names carry an extra "_0" style suffix that the
                     // display-config instance lacks. Stripping it lets the two match, for example
                     // "…UID256_0" becomes "…UID256".
-                    k = System.Text.RegularExpressions.Regex.Replace(k, @"_\d+$", "");
+                    k = Regex.Replace(k, @"_\d+$", "");
                     if (string.Equals(k, inst, StringComparison.OrdinalIgnoreCase))
                         return r;
                 }
@@ -1202,10 +1202,10 @@ namespace LanmeLio.SysInfo
             // The order of these checks matters. Bluetooth adapters can say "Wireless", so
             // Bluetooth is tested first. "WLAN" contains "LAN", so Wi-Fi must be tested before
             // Ethernet.
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, "Bluetooth", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "Bluetooth";
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, @"Wi-?Fi|Wireless|802\.11|WLAN|Centrino", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "Wi-Fi";
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, "Ethernet|GbE|Gigabit|LAN|Family Controller", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "Ethernet";
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, "LTE|5G|WWAN|Mobile Broadband|Cellular", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "Cellular";
+            if (Regex.IsMatch(n, "Bluetooth", RegexOptions.IgnoreCase)) return "Bluetooth";
+            if (Regex.IsMatch(n, @"Wi-?Fi|Wireless|802\.11|WLAN|Centrino", RegexOptions.IgnoreCase)) return "Wi-Fi";
+            if (Regex.IsMatch(n, "Ethernet|GbE|Gigabit|LAN|Family Controller", RegexOptions.IgnoreCase)) return "Ethernet";
+            if (Regex.IsMatch(n, "LTE|5G|WWAN|Mobile Broadband|Cellular", RegexOptions.IgnoreCase)) return "Cellular";
             return "Other";
         }
 
@@ -1214,11 +1214,11 @@ namespace LanmeLio.SysInfo
         {
             string n = name ?? "";
             // Newest first; chip model numbers cover adapters whose names don't say the generation.
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, @"Wi-?Fi\s?7\b|\bBE\d{3}\b|802\.11be", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "Wi-Fi 7";
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, @"Wi-?Fi\s?6E|\bAX21[01]\b|\bAX411\b|\bMT7922\b|\bRZ616\b|\bNCM865\b|\bQCNFA765\b|\bWCN685\d", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "Wi-Fi 6E";
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, @"Wi-?Fi\s?6\b|\bAX\d{3}\b|802\.11ax|\bMT7921\b|\bRZ608\b|\b8852[A-Z]{2}\b|\bQCA6391\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "Wi-Fi 6";
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, @"Wireless-AC|\bAC\s?\d{4}\b|802\.11ac|Wi-?Fi\s?5\b|\b8822[A-Z]{2}\b|\b8821[A-Z]{2}\b|QCA61[17]4|QCA9377", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "Wi-Fi 5";
-            if (System.Text.RegularExpressions.Regex.IsMatch(n, @"Wireless-N|802\.11n|Wi-?Fi\s?4\b|\bN\s?\d{4}\b|\b8723[A-Z]{2}\b|\b8188[A-Z]{2}\b|AR9\d{3}", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return "Wi-Fi 4";
+            if (Regex.IsMatch(n, @"Wi-?Fi\s?7\b|\bBE\d{3}\b|802\.11be", RegexOptions.IgnoreCase)) return "Wi-Fi 7";
+            if (Regex.IsMatch(n, @"Wi-?Fi\s?6E|\bAX21[01]\b|\bAX411\b|\bMT7922\b|\bRZ616\b|\bNCM865\b|\bQCNFA765\b|\bWCN685\d", RegexOptions.IgnoreCase)) return "Wi-Fi 6E";
+            if (Regex.IsMatch(n, @"Wi-?Fi\s?6\b|\bAX\d{3}\b|802\.11ax|\bMT7921\b|\bRZ608\b|\b8852[A-Z]{2}\b|\bQCA6391\b", RegexOptions.IgnoreCase)) return "Wi-Fi 6";
+            if (Regex.IsMatch(n, @"Wireless-AC|\bAC\s?\d{4}\b|802\.11ac|Wi-?Fi\s?5\b|\b8822[A-Z]{2}\b|\b8821[A-Z]{2}\b|QCA61[17]4|QCA9377", RegexOptions.IgnoreCase)) return "Wi-Fi 5";
+            if (Regex.IsMatch(n, @"Wireless-N|802\.11n|Wi-?Fi\s?4\b|\bN\s?\d{4}\b|\b8723[A-Z]{2}\b|\b8188[A-Z]{2}\b|AR9\d{3}", RegexOptions.IgnoreCase)) return "Wi-Fi 4";
             return null;
         }
 
