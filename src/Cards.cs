@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Globalization;
 using LanmeLio.Kit;
 
 /// <summary>
@@ -118,11 +119,11 @@ namespace LanmeLio.SysInfo
                 }
 
                 // The value under the bar as a whole number, and the core number under that.
-                string pct = (Math.Round(v)).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + "%";
+                string pct = Math.Round(v).ToString("0", CultureInfo.InvariantCulture) + "%";
                 int labelTop = top + BarHeight + T.S(6);
                 Size ps = Ui.Measure(pct, T.SmallBold);
                 Ui.TextAt(g, pct, T.SmallBold, Palette.Text, (int)(cx - ps.Width / 2f), labelTop);
-                string num = i.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                string num = i.ToString(CultureInfo.InvariantCulture);
                 Size ns = Ui.Measure(num, T.Small);
                 Ui.TextAt(g, num, T.Small, Palette.Faint, (int)(cx - ns.Width / 2f), labelTop + labelH);
             }

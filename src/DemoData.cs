@@ -1,4 +1,5 @@
 using System;
+using LanmeLio.Kit;
 
 /// <summary>
 /// Deterministic data for the system-information tabs, so every tab renders
@@ -17,7 +18,7 @@ namespace LanmeLio.SysInfo
             SystemSpecs s = new SystemSpecs();
             s.IsDemo = true;
 
-            s.Machine = new LanmeLio.Kit.MachineInfo();
+            s.Machine = new MachineInfo();
             s.Machine.Manufacturer = "Dell Inc.";
             s.Machine.Model = "Latitude 5420";
             s.Machine.Family = "Latitude";
@@ -63,7 +64,7 @@ namespace LanmeLio.SysInfo
             c.L3Kb = 8192;
             c.Architecture = "x64";
             c.Virtualization = "Enabled (in use by Windows)";
-            c.VirtualizationTone = LanmeLio.Kit.Tone.Good;
+            c.VirtualizationTone = Tone.Good;
 
             MemorySpec m = s.Memory;
             // 16 × 1024³ bytes installed. Usable is about 310 MB less and must equal
