@@ -306,17 +306,17 @@ namespace LanmeLio.SysInfo
             if (tick % 3 == 1 || double.IsNaN(batteryWatts))
             {
                 double w = double.NaN;
-                foreach (var row in LanmeLio.Kit.Wmi.Query(@"root\wmi", "SELECT ChargeRate, DischargeRate, Charging, Discharging FROM BatteryStatus", 3000))
+                foreach (var row in Wmi.Query(@"root\wmi", "SELECT ChargeRate, DischargeRate, Charging, Discharging FROM BatteryStatus", 3000))
                 {
-                    long chargeMw = LanmeLio.Kit.Wmi.Long(row, "ChargeRate") ?? 0;
-                    long drainMw = LanmeLio.Kit.Wmi.Long(row, "DischargeRate") ?? 0;
+                    long chargeMw = Wmi.Long(row, "ChargeRate") ?? 0;
+                    long drainMw = Wmi.Long(row, "DischargeRate") ?? 0;
                     // Rates below 0 or above 400000 mW (400 W) are treated as 0.
                     if (chargeMw < 0 || chargeMw > 400000) chargeMw = 0;     // 読み飛ばし/異常 (>400W)
                     if (drainMw < 0 || drainMw > 400000) drainMw = 0;
-                    bool? disch = LanmeLio.Kit.Wmi.Bool(row, "Discharging");
+                    bool? disch = Wmi.Bool(row, "Discharging");
                     // Discharging rows give negative watts; all others, including unknown state,
                     // use the charge rate. Example: DischargeRate 15000 gives -15.0 W.
-                    double one = disch.GetValueOrDefault() && disch == true ? -drainMw / 1000.0
+                    double one = disch == true ? -drainMw / 1000.0
                                                                             : chargeMw / 1000.0;
                     w = double.IsNaN(w) ? one : w + one;   // 複数電池なら足し合わせ
                 }
