@@ -281,20 +281,18 @@ namespace LanmeLio.SysInfo {
             // null before re-reading. This captured copy keeps the factory working from the specs
             // it was made for.
             SystemSpecs captured = specs;
-            sampler = new LiveSampler(delegate { return prepared ?? (ISampleSource)new PdhSource(captured); }, delegate(LiveSample s) {
+            sampler = new LiveSampler(delegate { return prepared ?? new PdhSource(captured); }, delegate(LiveSample s) {
                 // This callback can fire after the window (or its handle) is gone;
                 // BeginInvoke then throws on the sampler thread.
-                MethodInvoker post = null;
                 try {
                     if (IsDisposed || !IsHandleCreated) {
                         return;
                     }
-                    post = delegate {
+                    BeginInvoke((MethodInvoker)delegate {
                         if (gen == generation) {
                             OnSample(s);
                         }
-                    };
-                    BeginInvoke((Delegate)post);
+                    });
                 } catch (InvalidOperationException) {
                 }
             });
@@ -753,8 +751,7 @@ namespace LanmeLio.SysInfo {
             item.Glyph = n.Glyph;
             // An action button appears only with both a label and a target to open.
             if (n.ActionText != null && (n.Url != null || n.Settings != null)) {
-                Note captured = n;
-                item.WithAction(n.ActionText, n.ActionGlyph, delegate { RunNote(captured); });
+                item.WithAction(n.ActionText, n.ActionGlyph, delegate { RunNote(n); });
             }
             return item;
         }
@@ -1181,7 +1178,7 @@ namespace LanmeLio.SysInfo {
                 int n;
                 // The disk number is parsed from the key after its first five characters and
                 // matched to DiskSpec.Number. With no match the name falls back to plain "Drive ".
-                DiskSpec d = int.TryParse(r.Key.Substring(5), System.Globalization.NumberStyles.Integer, C, out n)
+                DiskSpec d = int.TryParse(r.Key.Substring(5), NumberStyles.Integer, C, out n)
                     ? specs.Disks.FirstOrDefault(x => x.Number == n) : null;
                 string media = d != null && d.Media != null ? d.Media : "Drive";
                 return d != null && d.Letters.Count > 0 ? media + " " + d.Letters[0] + ":" : media + " " + (d != null ? d.Number.ToString(C) : "");
@@ -1348,19 +1345,19 @@ namespace LanmeLio.SysInfo {
 
         private void UpdateAbout() {
             List<Item> items = new List<Item>();
-            Item i1 = new Item(Tone.Info, "Updated every second", "Windows performance counters, about 2 minutes of history. Sampling pauses while this view is hidden or the window is minimized.");
-            i1.Glyph = Glyphs.Clock;
-            items.Add(i1);
-            Item i2 = new Item(Tone.Info, "Monitor overhead", "CPU time used by System Info itself for sampling and drawing, as a share of all " + Environment.ProcessorCount + " logical processors.");
-            i2.Glyph = Glyphs.Processor;
-            i2.Value = double.IsNaN(overhead) ? "measuring…" : overhead.ToString(overhead < 1 ? "0.0#" : "0.0", C) + "% CPU";
-            items.Add(i2);
-            Item i3 = new Item(Tone.Info, "How values are measured", "CPU: % Processor Utility, as in Task Manager. GPU: busiest engine of each type. Disk: all physical drives, active time of the busiest one. Network: all adapters.");
-            i3.Glyph = Glyphs.Chart;
-            items.Add(i3);
-            Item i4 = new Item(Tone.Info, "Temperature sources", "GPU from the graphics driver, drives from the storage driver, ACPI thermal zones from the firmware. Zones stuck at a fixed placeholder value are hidden.");
-            i4.Glyph = Glyphs.Temperature;
-            items.Add(i4);
+            Item updated = new Item(Tone.Info, "Updated every second", "Windows performance counters, about 2 minutes of history. Sampling pauses while this view is hidden or the window is minimized.");
+            updated.Glyph = Glyphs.Clock;
+            items.Add(updated);
+            Item cost = new Item(Tone.Info, "Monitor overhead", "CPU time used by System Info itself for sampling and drawing, as a share of all " + Environment.ProcessorCount + " logical processors.");
+            cost.Glyph = Glyphs.Processor;
+            cost.Value = double.IsNaN(overhead) ? "measuring…" : overhead.ToString(overhead < 1 ? "0.0#" : "0.0", C) + "% CPU";
+            items.Add(cost);
+            Item method = new Item(Tone.Info, "How values are measured", "CPU: % Processor Utility, as in Task Manager. GPU: busiest engine of each type. Disk: all physical drives, active time of the busiest one. Network: all adapters.");
+            method.Glyph = Glyphs.Chart;
+            items.Add(method);
+            Item sources = new Item(Tone.Info, "Temperature sources", "GPU from the graphics driver, drives from the storage driver, ACPI thermal zones from the firmware. Zones stuck at a fixed placeholder value are hidden.");
+            sources.Glyph = Glyphs.Temperature;
+            items.Add(sources);
             if (Changed(aboutCard, Signature(items))) {
                 aboutCard.SetItems(items);
             }
