@@ -252,7 +252,7 @@ namespace LanmeLio.SysInfo
             double sum = 0;
             for (int i = 0; i < cores.Length; i++)
             {
-                // The factor runs from 0.55 to 1.54 and shifts per core and per tick, so cores
+                // The factor runs from 0.55 to 1.45 and shifts per core and per tick, so cores
                 // differ and trade places. Anything over 100 is clamped.
                 double spread = target * (0.55 + 0.9 * (((i * 37) + (int)t * (i + 3)) % 11) / 10.0);
                 double jitter = rnd.NextDouble() * 6 - 3;
