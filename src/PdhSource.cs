@@ -317,7 +317,7 @@ namespace LanmeLio.SysInfo
                     // Discharging rows give negative watts; all others, including unknown state,
                     // use the charge rate. Example: DischargeRate 15000 gives -15.0 W.
                     double one = disch == true ? -drainMw / 1000.0
-                                                                            : chargeMw / 1000.0;
+                                               : chargeMw / 1000.0;
                     w = double.IsNaN(w) ? one : w + one;   // 複数電池なら足し合わせ
                 }
                 batteryWatts = w;
